@@ -1,6 +1,7 @@
 using System;
 using BepInEx;
 using BepInEx.Logging;
+using DvergrWorkers.Prefabs;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;

@@ -1,5 +1,7 @@
 using System;
 using BepInEx.Configuration;
+using DvergrWorkers.Core;
+using Jotunn.Configs;
 
 namespace DvergrWorkers
 {
@@ -24,6 +26,28 @@ namespace DvergrWorkers
         public static ConfigEntry<bool> WorkAtNight;
         public static ConfigEntry<int> InventoryWidth;
         public static ConfigEntry<int> InventoryHeight;
+        public static ConfigEntry<float> ThreatRetryDelay;
+        public static ConfigEntry<float> GroundPickupRadius;
+        public static ConfigEntry<float> WanderPauseMin;
+        public static ConfigEntry<float> WanderPauseMax;
+        public static ConfigEntry<float> PersonalSpace;
+        public static ConfigEntry<float> WanderRadius;
+        public static ConfigEntry<float> FinderArriveDistance;
+        public static ConfigEntry<float> FinderTimeout;
+        public static ConfigEntry<bool> FinderTrail;
+        public static ConfigEntry<bool> FinderGlow;
+        public static ConfigEntry<bool> FarmerPlantsLooseSeeds;
+        public static ConfigEntry<bool> TreeFarmerPlantsLooseSeeds;
+        public static ConfigEntry<float> TreeLooseSeedRadius;
+
+        /// <summary>
+        /// A description for a setting the server enforces on its clients.
+        /// </summary>
+        public static ConfigDescription Synced(string description, AcceptableValueBase acceptableValues)
+        {
+            return new ConfigDescription(description, acceptableValues,
+                new ConfigurationManagerAttributes { IsAdminOnly = true });
+        }
 
         /// <summary>
         /// Section and key names form the config file layout; renaming one makes existing settings
@@ -50,6 +74,36 @@ namespace DvergrWorkers
             InventoryHeight = config.Bind("Workers", "InventoryHeight", 4, new ConfigDescription(
                 "Rows in a worker's own inventory.",
                 new AcceptableValueRange<int>(1, 8), Array.Empty<object>()));
+            ThreatRetryDelay = config.Bind("Workers", "ThreatRetryDelay", 30f, new ConfigDescription(
+                "Seconds a worker waits before starting a new round after a threat interrupted one.",
+                new AcceptableValueRange<float>(5f, 600f), Array.Empty<object>()));
+            // Zero turns picking up items lying by a machine or fire off.
+            GroundPickupRadius = config.Bind("Workers", "GroundPickupRadius", 4f, new ConfigDescription(
+                "Workers pick up matching items lying within this distance (metres) of the piece they tend. 0 turns it off.",
+                new AcceptableValueRange<float>(0f, 15f), Array.Empty<object>()));
+            WanderPauseMin = config.Bind("Workers", "WanderPauseMin", 3f, new ConfigDescription(
+                "Shortest pause (seconds) an idle worker makes between two short walks.",
+                new AcceptableValueRange<float>(0.5f, 120f), Array.Empty<object>()));
+            WanderPauseMax = config.Bind("Workers", "WanderPauseMax", 10f, new ConfigDescription(
+                "Longest pause (seconds) an idle worker makes between two short walks.",
+                new AcceptableValueRange<float>(0.5f, 300f), Array.Empty<object>()));
+            PersonalSpace = config.Bind("Workers", "PersonalSpace", 2f, new ConfigDescription(
+                "An idle worker steps away from a player who comes closer than this (metres).",
+                new AcceptableValueRange<float>(0.5f, 10f), Array.Empty<object>()));
+            WanderRadius = config.Bind("Workers", "WanderRadius", 10f, new ConfigDescription(
+                "Idle workers loiter within this distance (metres) of their bed, never beyond the job radius.",
+                new AcceptableValueRange<float>(2f, 100f), Array.Empty<object>()));
+            FinderArriveDistance = config.Bind("Finder", "ArriveDistance", 4f, new ConfigDescription(
+                "Showing the way to a worker ends once the player is this close (metres).",
+                new AcceptableValueRange<float>(1f, 30f), Array.Empty<object>()));
+            // Zero or less means no time limit.
+            FinderTimeout = config.Bind("Finder", "Timeout", 120f, new ConfigDescription(
+                "Seconds after which showing the way stops on its own. 0 means no limit.",
+                new AcceptableValueRange<float>(0f, 1800f), Array.Empty<object>()));
+            FinderTrail = config.Bind("Finder", "Trail", true,
+                "Lay a trail on the ground from the player to the worker while showing the way.");
+            FinderGlow = config.Bind("Finder", "Glow", true,
+                "Make the worker glow while showing the way to it.");
 
             // Roles bind their own entries before the role-specific ones below, and those use each
             // role's Name as the section, so the roles must already be constructed here.
@@ -69,6 +123,8 @@ namespace DvergrWorkers
             PlantsPerTrip = config.Bind(WorkerRoles.Farmer.Name, "PlantsPerTrip", 8, new ConfigDescription(
                 "How many of one crop the farmer plants before moving on to the next, which keeps the crops evenly mixed.",
                 new AcceptableValueRange<int>(1, 50), Array.Empty<object>()));
+            FarmerPlantsLooseSeeds = config.Bind(WorkerRoles.Farmer.Name, "PlantsLooseSeeds", true,
+                "The farmer also plants seeds and raw ingredients lying loose on cultivated ground in its area.");
             MaxTrees = config.Bind(WorkerRoles.TreeFarmer.Name, "MaxTrees", 40, new ConfigDescription(
                 "The tree farmer stops planting once the job area holds this many trees and saplings, wild ones included.",
                 new AcceptableValueRange<int>(1, 500), Array.Empty<object>()));
@@ -78,6 +134,11 @@ namespace DvergrWorkers
             TreeBuildingClearance = config.Bind(WorkerRoles.TreeFarmer.Name, "BuildingClearance", 8f, new ConfigDescription(
                 "Trees are never planted closer than this (metres) to any building piece.",
                 new AcceptableValueRange<float>(1f, 40f), Array.Empty<object>()));
+            TreeFarmerPlantsLooseSeeds = config.Bind(WorkerRoles.TreeFarmer.Name, "PlantsLooseSeeds", true,
+                "The tree farmer also plants tree seeds lying loose in its area.");
+            TreeLooseSeedRadius = config.Bind(WorkerRoles.TreeFarmer.Name, "LooseSeedRadius", 5f, new ConfigDescription(
+                "A loose tree seed is planted only on open ground within this distance (metres) of where it lies.",
+                new AcceptableValueRange<float>(1f, 30f), Array.Empty<object>()));
             TreesPerRound = config.Bind(WorkerRoles.Woodcutter.Name, "TreesPerRound", 3, new ConfigDescription(
                 "How many standing trees a woodcutter fells per round.",
                 new AcceptableValueRange<int>(1, 20), Array.Empty<object>()));

@@ -1,3 +1,6 @@
+using DvergrWorkers.Beds;
+using DvergrWorkers.Logistics;
+using DvergrWorkers.Movement;
 using UnityEngine;
 
 namespace DvergrWorkers
@@ -67,7 +70,7 @@ namespace DvergrWorkers
         readonly System.Collections.Generic.List<ItemDrop.ItemData> _putAway =
             new System.Collections.Generic.List<ItemDrop.ItemData>();
 
-        public WorkerSleep(ZNetView nview, Character character, MonsterAI ai)
+        public WorkerSleep(ZNetView nview, Character character, MonsterAI ai, WorkerNavigator navigator)
         {
             _nview = nview;
             _character = character;

@@ -154,9 +154,9 @@ internal sealed class WorkerWander
 			StartPause(UnityEngine.Random.Range(1f, WorkerSpace));
 			return;
 		}
-		WorkerNavigator.StepResult result = _navigator.Step(dt);
+		NavResult result = _navigator.Step(dt);
 		// Arriving and failing both end in a normal configured pause.
-		if (result != WorkerNavigator.StepResult.Walking)
+		if (result != NavResult.Moving)
 		{
 			StartPause();
 		}
@@ -342,7 +342,7 @@ internal sealed class WorkerWander
 	/// </summary>
 	private bool IsWalkable(Vector3 from, Vector3 spot, float straight)
 	{
-		if (!WorkerPaths.GetPath(from, spot, _pathScratch, _ai.m_pathAgentType, clearRequestOnFail: true) || _pathScratch.Count == 0)
+		if (!WorkerPaths.GetPath(from, spot, _pathScratch, _ai.m_pathAgentType, requireFullPath: true) || _pathScratch.Count == 0)
 		{
 			return false;
 		}

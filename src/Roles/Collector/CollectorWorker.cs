@@ -264,8 +264,8 @@ namespace DvergrWorkers.Roles.Collector
             if (!IsValid(_station)) { _phase = Phase.Plan; return; }
             switch (Navigator.Step(dt))
             {
-                case NavResult.Arrived:
-                case NavResult.Close:
+                case NavResult.InReach:
+                case NavResult.CloseEnough:
                     // Ownership of the station's view is claimed before the work stage sends its
                     // RPCs.
                     ViewOf(_station).ClaimOwnership();

@@ -812,8 +812,8 @@ namespace DvergrWorkers.Roles.Farmer
 
             switch (Navigator.Step(dt))
             {
-                case NavResult.Arrived:
-                case NavResult.Close:
+                case NavResult.InReach:
+                case NavResult.CloseEnough:
                     // Planting waits 0.6 s after arrival; harvesting and gathering wait 0.2 s.
                     _timer = _nextAfterWalk == Phase.Plant ? PlantTime : 0.2f;
                     // Gather picks up around the loose item; the rest keep the last spot.

@@ -220,8 +220,8 @@ namespace DvergrWorkers.Roles.MachineTender
         {
             switch (Navigator.Step(dt))
             {
-                case NavResult.Arrived:
-                case NavResult.Direct:
+                case NavResult.InReach:
+                case NavResult.CloseEnough:
                     ViewOf(_extractor).ClaimOwnership();
                     _stage = TapStage.Tap;
                     // Short pause before the first tap.

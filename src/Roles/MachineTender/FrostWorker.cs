@@ -332,9 +332,9 @@ namespace DvergrWorkers.Roles.MachineTender
         {
             if (_fetching)
             {
-                // Any result other than InProgress moves on to the next step, so a failed fetch is
+                // Any result other than Moving moves on to the next step, so a failed fetch is
                 // not retried.
-                if (Logistics.Step(dt) == FetchResult.InProgress)
+                if (Logistics.Step(dt) == LogisticsResult.Moving)
                 {
                     return;
                 }
@@ -390,8 +390,8 @@ namespace DvergrWorkers.Roles.MachineTender
         {
             switch (Navigator.Step(dt))
             {
-                case NavResult.Arrived:
-                case NavResult.Direct:
+                case NavResult.InReach:
+                case NavResult.CloseEnough:
                     // Claim the zdo before the RPCs and the key writes that follow.
                     _foundry.m_nview.ClaimOwnership();
                     _stage = FoundryStage.Empty;
@@ -436,7 +436,7 @@ namespace DvergrWorkers.Roles.MachineTender
                     _foundry.m_nview.GetZDO().Set(CastKey, "");
                 }
 
-                AddHandled();
+                AddHandled(1);
                 _collectTries = 0;
                 Animation.PlayPickup();
             }
@@ -486,7 +486,7 @@ namespace DvergrWorkers.Roles.MachineTender
             {
                 Logistics.Carried.RemoveItem(fuel, 1);
                 _foundry.m_nview.InvokeRPC("RPC_AddFuel");
-                AddHandled();
+                AddHandled(1);
                 Animation.PlaySwing();
                 return;
             }
@@ -506,7 +506,7 @@ namespace DvergrWorkers.Roles.MachineTender
                 var cheated = cast.m_cheated;
                 Logistics.Carried.RemoveItem(cast, 1);
                 _foundry.m_nview.InvokeRPC("RPC_AddItem", prefab, cheated);
-                AddHandled();
+                AddHandled(1);
                 Animation.PlaySwing();
                 return;
             }

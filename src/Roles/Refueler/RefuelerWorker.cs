@@ -496,8 +496,8 @@ namespace DvergrWorkers.Roles.Refueler
 
             switch (Navigator.Step(dt))
             {
-                case NavResult.Arrived:
-                case NavResult.Blocked:
+                case NavResult.InReach:
+                case NavResult.CloseEnough:
                     View(_fire).ClaimOwnership();
 
                     // Take what is sitting next to the fire before putting anything in it.

@@ -136,10 +136,10 @@ namespace DvergrWorkers.Roles.Repair
 
             switch (Navigator.Step(dt))
             {
-                case NavResult.Arrived:
-                // Blocked is handled like arrival, so the windup and swing start from wherever the
+                case NavResult.InReach:
+                // CloseEnough is handled like arrival, so the windup and swing start from wherever the
                 // worker stopped.
-                case NavResult.Blocked:
+                case NavResult.CloseEnough:
                     _phase = Phase.Windup;
                     _phaseTimer = WindupTime;
                     break;

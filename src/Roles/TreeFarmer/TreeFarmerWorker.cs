@@ -877,7 +877,7 @@ namespace DvergrWorkers.Roles.TreeFarmer
 
             switch (Navigator.Step(dt))
             {
-                case NavResult.Reached:
+                case NavResult.InReach:
                 case NavResult.CloseEnough:
                     // A shorter wait is used before a pickup than before planting.
                     _timer = toSeed ? 0.2f : PlantTime;
@@ -920,7 +920,6 @@ namespace DvergrWorkers.Roles.TreeFarmer
 
             if (_batchSpots.Count == 0 || _batchType == null)
             {
-                _phase = Plan();
                 _phase = Phase.Plan;
                 return true;
             }

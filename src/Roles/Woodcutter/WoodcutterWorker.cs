@@ -248,7 +248,7 @@ namespace DvergrWorkers.Roles.Woodcutter
 
             if (ChooseTarget(out var target, out var kind))
             {
-                if (Navigator.Begin(target.name, point => ReachPoint(target, kind, point), softStop: true))
+                if (Navigator.Begin(target.name, point => ReachPoint(target, kind, point), rememberFailure: false))
                 {
                     _target = target;
                     _kind = kind;
@@ -278,7 +278,7 @@ namespace DvergrWorkers.Roles.Woodcutter
             // standing: look again shortly.
             var standIsSet = _treesChopped >= WorkerConfig.TreesPerRound.Value;
             // The quota is read before EndRound so the restart decision uses this round's count.
-            EndRound(success: true);
+            EndRound(finished: true);
 
             if (standIsSet) StartNextRoundWithin(MoreTreesDelay);
 
@@ -368,7 +368,7 @@ namespace DvergrWorkers.Roles.Woodcutter
         {
             DvergrWorkersPlugin.Log.LogInfo("Woodcutter stopping: " + Text.Show(reason));
             IdleNote = reason;
-            EndRound(success: false);
+            EndRound(finished: false);
             // Returning false ends the task in RunTask.
             return false;
         }
@@ -385,8 +385,8 @@ namespace DvergrWorkers.Roles.Woodcutter
             }
 
             var result = Navigator.Step(dt);
-            // Close is treated the same as Arrived.
-            if (result == NavResult.Arrived || result == NavResult.Close)
+            // CloseEnough is treated the same as InReach.
+            if (result == NavResult.InReach || result == NavResult.CloseEnough)
             {
                 if (_kind == TargetKind.Drop)
                 {

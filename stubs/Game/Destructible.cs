@@ -1,0 +1,50 @@
+// Stand-in for the game's Destructible: a stump or a rock with health in its ZDO; broken it leaves its drops.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Destructible : MonoBehaviour, IDestructible
+{
+    /// <summary>Tree: a stump, hurt by chop damage. Default: a rock, hurt by pickaxe damage.</summary>
+    public DestructibleType m_destructibleType = DestructibleType.Default;
+    public float m_health = 50f;
+    public int m_minToolTier;
+
+    /// <summary>Stacks dropped where it stood when it breaks.</summary>
+    public List<ItemDrop.ItemData> m_dropWhenDestroyed = new List<ItemDrop.ItemData>();
+
+    public ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public float GetHealth()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
+    }
+
+    public void Damage(HitData hit)
+    {
+        float damage = m_destructibleType == DestructibleType.Tree ? hit.m_damage.m_chop : hit.m_damage.m_pickaxe;
+        if (m_nview == null || !m_nview.IsValid() || hit.m_toolTier < m_minToolTier || damage <= 0f)
+        {
+            return;
+        }
+        float health = GetHealth() - damage;
+        m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
+        if (health > 0f)
+        {
+            return;
+        }
+        for (int i = 0; i < m_dropWhenDestroyed.Count; i++)
+        {
+            ItemDrop.ItemData item = m_dropWhenDestroyed[i];
+            Vector3 offset = Quaternion.Euler(0f, i * 120f, 0f) * Vector3.forward * 0.8f;
+            ItemDrop.DropItem(item, item.m_stack, transform.position + offset + Vector3.up * 0.5f, Quaternion.identity);
+        }
+        ZNetScene.instance.Destroy(gameObject);
+    }
+}

@@ -1,0 +1,88 @@
+// Stand-in for the game's Fireplace (fires, torches): fuel in its ZDO burning down over game time while it is on.
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Fireplace : MonoBehaviour
+{
+    public string m_name = "Fire";
+    public ItemDrop m_fuelItem;
+    public float m_maxFuel = 10f;
+
+    /// <summary>Fuel a newly built fire starts with.</summary>
+    public float m_startFuel = 1f;
+
+    /// <summary>Game seconds one fuel lasts.</summary>
+    public float m_secPerFuel = 600f;
+    public bool m_infiniteFuel;
+    public bool m_canRefill = true;
+
+    public ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+            if (m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f)
+            {
+                m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+            }
+        }
+    }
+
+    public void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
+        {
+            return;
+        }
+        ZDO zdo = m_nview.GetZDO();
+        long now = ZNet.instance.GetTime().Ticks;
+        long last = zdo.GetLong("lastTime", 0L);
+        zdo.Set("lastTime", now);
+        if (last == 0L || m_infiniteFuel || !IsOn() || m_secPerFuel <= 0f)
+        {
+            return;
+        }
+        float fuel = GetFuel();
+        if (fuel > 0f)
+        {
+            float dt = (float)((now - last) / (double)TimeSpan.TicksPerSecond);
+            zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - dt / m_secPerFuel));
+        }
+    }
+
+    public float GetFuel()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) : 0f;
+    }
+
+    /// <summary>Switched on (the ZDO's state 1, the default) rather than put out.</summary>
+    public bool IsOn()
+    {
+        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_state, 1) == 1;
+    }
+
+    public bool IsBurning()
+    {
+        return m_infiniteFuel || (IsOn() && GetFuel() > 0f);
+    }
+
+    /// <summary>Adds one fuel while a whole one still fits.</summary>
+    public void RPC_AddFuel(long sender)
+    {
+        if (!m_nview.IsOwner() || !m_canRefill)
+        {
+            return;
+        }
+        float fuel = GetFuel();
+        if (fuel > m_maxFuel - 1f)
+        {
+            return;
+        }
+        m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, fuel + 1f));
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the one member of HarmonyX (the Harmony fork BepInEx ships) that Lib.Harmony lacks.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        /// <summary>Removes every patch this Harmony instance made.</summary>
+        public static void UnpatchSelf(this Harmony harmony)
+        {
+            harmony.UnpatchAll(harmony.Id);
+        }
+    }
+}
