@@ -1,6 +1,7 @@
 using System;
 using BepInEx;
 using BepInEx.Logging;
+using DvergrWorkers.Core;
 using DvergrWorkers.Prefabs;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -29,6 +30,7 @@ namespace DvergrWorkers
         {
             Log = Logger;
             WorkerConfig.Bind(Config);
+            Translations.Load();
             _harmony = new Harmony(PluginGUID);
             _harmony.PatchAll();
             // Worker prefabs clone vanilla assets, so registration waits for the event that fires
