@@ -95,6 +95,12 @@ internal static class Program
                     Console.WriteLine("  | " + line);
                 }
                 break;
+            case "water":
+                ZoneSystem.instance.AddPond(new Vector3(F(w[1]), 0f, F(w[2])), F(w[3]), F(w[4]));
+                break;
+            case "cultivate":
+                Heightmap.Cultivate(new Vector3(F(w[1]), 0f, F(w[2])), F(w[3]));
+                break;
             case "run":
                 host.Run(F(w[1]));
                 break;
