@@ -2,6 +2,7 @@ using System;
 using BepInEx;
 using BepInEx.Logging;
 using DvergrWorkers.Core;
+using DvergrWorkers.Finder;
 using DvergrWorkers.Prefabs;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -37,6 +38,8 @@ namespace DvergrWorkers
             // once vanilla prefabs exist.
             PrefabManager.OnVanillaPrefabsAvailable += RegisterPrefabs;
         }
+
+        private void LateUpdate() => WorkerFinder.LateUpdate(UnityEngine.Time.deltaTime);
 
         private void OnDestroy()
         {

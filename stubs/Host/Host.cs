@@ -75,6 +75,7 @@ namespace StandInHost
 
             var camera = new GameObject("_MainCamera");
             camera.AddComponent<Camera>().tag = "MainCamera";
+            camera.AddComponent<FollowCamera>();
 
             var ground = new GameObject("_Terrain");
             ground.layer = LayerMask.NameToLayer("terrain");
@@ -150,7 +151,19 @@ namespace StandInHost
             GameObject prefab = ObjectDB.instance.GetItemPrefab(itemName) ?? throw new ArgumentException("No item named " + itemName);
             Inventory inventory = container.GetInventory();
             int before = inventory.CountItems(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            var held = new HashSet<ItemDrop.ItemData>(inventory.GetAllItems());
             inventory.AddItem(prefab, count);
+            // A frost cast (what the frost foundry takes) is crafted: the local player is its crafter.
+            CookingStation foundry = ZNetScene.instance.GetPrefab("piece_FrostFoundry")?.GetComponent<CookingStation>();
+            if (foundry != null && foundry.m_conversion.Any(c => c.m_from != null && c.m_from.gameObject == prefab))
+            {
+                foreach (ItemDrop.ItemData item in inventory.GetAllItems().Where(i => !held.Contains(i)))
+                {
+                    item.m_crafterID = Player.GetPlayerID();
+                    item.m_crafterName = Player.GetPlayerName();
+                }
+                container.Save();
+            }
             return inventory.CountItems(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name) - before;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for what a player sees of the host's world: the `show` listing of workers, chests, machines, plants and pieces.
+// Stand-in for what a player sees of the host's world: the `show` listing of workers, chests, machines, plants, pieces and the way-finder's cue, and the camera that follows the player.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -9,7 +9,7 @@ namespace StandInHost
 {
     public sealed partial class Host
     {
-        /// <summary>Every worker, container, machine, fire, plant and piece with its state, and counts of what lies about.</summary>
+        /// <summary>Every worker, container, machine, fire, plant and piece with its state, the way-finder's marker, trail and glow while shown, and counts of what lies about.</summary>
         public string Show()
         {
             var text = new StringBuilder();
@@ -66,8 +66,28 @@ namespace StandInHost
             int stumps = Live<Destructible>().Count(d => d.m_destructibleType == DestructibleType.Tree);
             var loose = Live<ItemDrop>().Where(d => !d.IsPiece()).GroupBy(d => d.m_itemData.m_shared.m_name)
                 .Select(g => $"{g.Sum(d => d.m_itemData.m_stack)} {Localization.instance.Localize(g.Key)}");
+            GameObject marker = GameObject.Find("DW_FinderMarker"), trail = GameObject.Find("DW_FinderTrail");
+            var glows = MaterialMan.instance.m_values.Where(v => v.Key != null && v.Value.ContainsKey(Shader.PropertyToID("_EmissionColor")))
+                .Select(v => $"{Utils.GetPrefabName(v.Key)} green {v.Value[Shader.PropertyToID("_EmissionColor")].g:0.00}");
+            if (marker != null || trail != null || glows.Any())
+            {
+                string mark = marker == null ? "hidden" : $"\"{Plain(marker.GetComponentInChildren<TMPro.TextMeshProUGUI>().text).Replace("\n", ", ")}\" at screen {marker.transform.position.x:0} {marker.transform.position.y:0}";
+                text.AppendLine($"  finder: marker {mark}; trail {(trail == null ? "hidden" : trail.GetComponent<LineRenderer>().positionCount + " points")}; glow {string.Join(", ", glows.DefaultIfEmpty("none"))}");
+            }
             text.AppendLine($"  trees {Live<TreeBase>().Count()}, logs {Live<TreeLog>().Count()}, stumps {stumps}, on the ground: {string.Join(", ", loose.DefaultIfEmpty("nothing"))}");
             return text.ToString();
+        }
+
+        /// <summary>Keeps the main camera behind and above the local player, looking the way the player faces.</summary>
+        private sealed class FollowCamera : MonoBehaviour
+        {
+            private void LateUpdate()
+            {
+                if (Player.m_localPlayer == null) return;
+                Transform player = Player.m_localPlayer.transform;
+                transform.position = player.position - player.forward * 4f + Vector3.up * 2.5f;
+                transform.rotation = Quaternion.LookRotation(player.position + player.forward * 10f + Vector3.up * 1.5f - transform.position, Vector3.up);
+            }
         }
 
         private static IEnumerable<T> Live<T>() where T : Component =>
@@ -88,8 +108,10 @@ namespace StandInHost
             {
                 return "nothing";
             }
-            return string.Join(", ", inventory.GetAllItems().GroupBy(i => i.m_shared.m_name)
-                .Select(g => $"{g.Sum(i => i.m_stack)} {Localization.instance.Localize(g.Key)}"));
+            // Crafted items are listed with their crafter's name, as their tooltip shows it.
+            return string.Join(", ", inventory.GetAllItems().GroupBy(i => (i.m_shared.m_name, Crafter: i.m_crafterName ?? ""))
+                .Select(g => $"{g.Sum(i => i.m_stack)} {Localization.instance.Localize(g.Key.m_name)}"
+                    + (g.Key.Crafter.Length > 0 ? $" (crafted by {g.Key.Crafter})" : "")));
         }
     }
 }
