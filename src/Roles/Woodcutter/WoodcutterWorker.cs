@@ -248,7 +248,7 @@ namespace DvergrWorkers.Roles.Woodcutter
 
             if (ChooseTarget(out var target, out var kind))
             {
-                if (Navigator.Begin(target.name, point => ReachPoint(target, kind, point), rememberFailure: false))
+                if (Navigator.Begin(target.name, point => ReachPoint(target, kind, point), rememberFailure: true))
                 {
                     _target = target;
                     _kind = kind;
@@ -262,7 +262,8 @@ namespace DvergrWorkers.Roles.Woodcutter
                 {
                     // No route to it from here and now (blocked) -- forget it for a
                     // while rather than pick it again this frame. Not _failed: it
-                    // can open up once something in the way is chopped.
+                    // can open up once something in the way is chopped. A second
+                    // failure has the navigator remember the spot as unreachable.
                     DvergrWorkersPlugin.Log.LogInfo("No reachable spot next to " + target.name + " yet, trying others first");
                     _skipUntil[target] = Time.time + RetryTargetAfter;
                 }
@@ -305,14 +306,14 @@ namespace DvergrWorkers.Roles.Woodcutter
                     Consider(drop.gameObject, TargetKind.Drop, true, from, -CleanupBonus,
                         ref best, ref target, ref kind);
 
-            // Stumps and trees drop out once their quota is met; logs and wood drops are always
-            // considered.
+            // Stumps and trees drop out once their quota is met, trees also once this round's
+            // delivery is blocked; logs and wood drops are always considered.
             if (_stumpsCleared < WorkerConfig.StumpsPerRound.Value)
                 foreach (var stump in Scene.Stumps.All)
                     Consider(stump.gameObject, TargetKind.Stump, stump.m_minToolTier <= tier, from, StumpPenalty,
                         ref best, ref target, ref kind);
 
-            if (_treesChopped < WorkerConfig.TreesPerRound.Value)
+            if (!_deliveryBlocked && _treesChopped < WorkerConfig.TreesPerRound.Value)
                 foreach (var tree in Scene.Trees.All)
                     Consider(tree.gameObject, TargetKind.Tree, tree.m_minToolTier <= tier, from, 0f,
                         ref best, ref target, ref kind);
