@@ -223,6 +223,12 @@ namespace DvergrWorkers.Roles.TreeFarmer
             var fits = new List<Vector3>();
             foreach (GroundSurvey.Spot spot in _survey.Spots)
             {
+                // Seed from the ground is planted only within the loose-seed radius of where it lay.
+                if (nearestTo.HasValue && Utils.DistanceXZ(spot.Position, nearestTo.Value) > WorkerConfig.TreeLooseSeedRadius.Value)
+                {
+                    continue;
+                }
+
                 if (Fits(type, spot, occupied, room, ref wrongBiome))
                 {
                     fits.Add(spot.Position);
