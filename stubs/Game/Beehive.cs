@@ -1,9 +1,7 @@
 // Stand-in for the game's Beehive: its honey level in its ZDO rises over game time; extracting drops that much honey at its spawn point.
-using System;
 using System.Runtime.CompilerServices;
-using UnityEngine;
 
-public class Beehive : MonoBehaviour
+public class Beehive : LevelExtractor
 {
     public string m_name = "Beehive";
     public int m_maxHoney = 4;
@@ -11,66 +9,19 @@ public class Beehive : MonoBehaviour
     /// <summary>Game seconds per unit of honey.</summary>
     public float m_secPerUnit = 600f;
     public ItemDrop m_honeyItem;
-    public Transform m_spawnPoint;
 
-    public ZNetView m_nview;
+    protected override int MaxLevel => m_maxHoney;
+    protected override float SecPerUnit => m_secPerUnit;
+    protected override ItemDrop ExtractedItem => m_honeyItem;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.Register("RPC_Extract", RPC_Extract);
-        }
-    }
-
-    public void Update()
-    {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
-        {
-            return;
-        }
-        ZDO zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        // s_lastTime: when the unit now filling began.
-        long start = zdo.GetLong("lastTime", 0L);
-        int level = GetHoneyLevel();
-        if (start == 0L || level >= m_maxHoney)
-        {
-            zdo.Set("lastTime", now);
-            return;
-        }
-        long perUnit = (long)(m_secPerUnit * TimeSpan.TicksPerSecond);
-        int units = perUnit > 0 ? (int)Math.Min((now - start) / perUnit, m_maxHoney - level) : 0;
-        if (units > 0)
-        {
-            zdo.Set(ZDOVars.s_level, level + units);
-            zdo.Set("lastTime", start + units * perUnit);
-        }
+        AwakeExtractor();
     }
 
     public int GetHoneyLevel()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
-    }
-
-    /// <summary>Drops the honey it holds at the spawn point and starts again from empty.</summary>
-    public void RPC_Extract(long sender)
-    {
-        int level = GetHoneyLevel();
-        if (!m_nview.IsOwner() || level <= 0)
-        {
-            return;
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
-        m_nview.GetZDO().Set("lastTime", ZNet.instance.GetTime().Ticks);
-        if (m_honeyItem != null)
-        {
-            ItemDrop.ItemData item = m_honeyItem.m_itemData.Clone();
-            item.m_dropPrefab = m_honeyItem.gameObject;
-            Transform at = m_spawnPoint != null ? m_spawnPoint : transform;
-            ItemDrop.DropItem(item, level, at.position, at.rotation);
-        }
+        return GetStoredLevel();
     }
 }

@@ -51,11 +51,7 @@ public class CookingStation : MonoBehaviour
             return;
         }
         ZDO zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong("startTime", 0L);
-        zdo.Set("startTime", now);
-        float dt = last == 0L ? 0f : (float)((now - last) / (double)TimeSpan.TicksPerSecond);
-        if (dt <= 0f)
+        if (!ZdoFuel.Elapsed(zdo, "startTime", out float dt) || dt <= 0f)
         {
             return;
         }
@@ -76,7 +72,7 @@ public class CookingStation : MonoBehaviour
             {
                 return;
             }
-            zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - dt / m_secPerFuel));
+            ZdoFuel.Burn(zdo, fuel, dt / m_secPerFuel);
         }
         for (int i = 0; i < m_slots.Length; i++)
         {
@@ -124,7 +120,7 @@ public class CookingStation : MonoBehaviour
 
     public float GetFuel()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) : 0f;
+        return ZdoFuel.Get(m_nview, 0f);
     }
 
     /// <summary>Whether the item prefab of that name is one it cooks.</summary>
@@ -150,16 +146,7 @@ public class CookingStation : MonoBehaviour
     /// <summary>Adds one fuel while a whole one still fits.</summary>
     public void RPC_AddFuel(long sender)
     {
-        if (!m_nview.IsOwner() || !m_useFuel)
-        {
-            return;
-        }
-        float fuel = GetFuel();
-        if (fuel > m_maxFuel - 1)
-        {
-            return;
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel + 1f);
+        ZdoFuel.AddOne(m_nview, m_useFuel, GetFuel(), m_maxFuel);
     }
 
     /// <summary>Takes a finished item out of its slot and drops that many of it at the spawn point.</summary>

@@ -3,17 +3,16 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Destructible : MonoBehaviour, IDestructible
+public class Destructible : Breakable
 {
     /// <summary>Tree: a stump, hurt by chop damage. Default: a rock, hurt by pickaxe damage.</summary>
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 50f;
-    public int m_minToolTier;
 
     /// <summary>Stacks dropped where it stood when it breaks.</summary>
     public List<ItemDrop.ItemData> m_dropWhenDestroyed = new List<ItemDrop.ItemData>();
 
-    public ZNetView m_nview;
+    protected override float StartHealth => m_health;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -21,24 +20,14 @@ public class Destructible : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
     }
 
-    public float GetHealth()
+    protected override float DamageOf(HitData hit)
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
+        return m_destructibleType == DestructibleType.Tree ? hit.m_damage.m_chop : hit.m_damage.m_pickaxe;
     }
 
-    public void Damage(HitData hit)
+    /// <summary>Drops its stacks where it stood.</summary>
+    protected override void Break(HitData hit)
     {
-        float damage = m_destructibleType == DestructibleType.Tree ? hit.m_damage.m_chop : hit.m_damage.m_pickaxe;
-        if (m_nview == null || !m_nview.IsValid() || hit.m_toolTier < m_minToolTier || damage <= 0f)
-        {
-            return;
-        }
-        float health = GetHealth() - damage;
-        m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
-        if (health > 0f)
-        {
-            return;
-        }
         for (int i = 0; i < m_dropWhenDestroyed.Count; i++)
         {
             ItemDrop.ItemData item = m_dropWhenDestroyed[i];

@@ -1,5 +1,4 @@
 // Stand-in for the game's Fireplace (fires, torches): fuel in its ZDO burning down over game time while it is on.
-using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -40,24 +39,20 @@ public class Fireplace : MonoBehaviour
             return;
         }
         ZDO zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong("lastTime", 0L);
-        zdo.Set("lastTime", now);
-        if (last == 0L || m_infiniteFuel || !IsOn() || m_secPerFuel <= 0f)
+        if (!ZdoFuel.Elapsed(zdo, "lastTime", out float dt) || m_infiniteFuel || !IsOn() || m_secPerFuel <= 0f)
         {
             return;
         }
         float fuel = GetFuel();
         if (fuel > 0f)
         {
-            float dt = (float)((now - last) / (double)TimeSpan.TicksPerSecond);
-            zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - dt / m_secPerFuel));
+            ZdoFuel.Burn(zdo, fuel, dt / m_secPerFuel);
         }
     }
 
     public float GetFuel()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) : 0f;
+        return ZdoFuel.Get(m_nview, 0f);
     }
 
     /// <summary>Switched on (the ZDO's state 1, the default) rather than put out.</summary>
@@ -74,15 +69,6 @@ public class Fireplace : MonoBehaviour
     /// <summary>Adds one fuel while a whole one still fits.</summary>
     public void RPC_AddFuel(long sender)
     {
-        if (!m_nview.IsOwner() || !m_canRefill)
-        {
-            return;
-        }
-        float fuel = GetFuel();
-        if (fuel > m_maxFuel - 1f)
-        {
-            return;
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, fuel + 1f));
+        ZdoFuel.AddOne(m_nview, m_canRefill, GetFuel(), m_maxFuel);
     }
 }

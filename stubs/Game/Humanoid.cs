@@ -111,57 +111,53 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
             case ItemDrop.ItemData.ItemType.Torch:
             case ItemDrop.ItemData.ItemType.Tool:
-                Unequip(ref m_rightItem);
-                m_rightItem = item;
+                Wear(ref m_rightItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-                Unequip(ref m_rightItem);
                 Unequip(ref m_leftItem);
-                m_rightItem = item;
+                Wear(ref m_rightItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
                 Unequip(ref m_rightItem);
-                Unequip(ref m_leftItem);
-                m_leftItem = item;
+                Wear(ref m_leftItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
-                Unequip(ref m_leftItem);
-                m_leftItem = item;
+                Wear(ref m_leftItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Helmet:
-                Unequip(ref m_helmetItem);
-                m_helmetItem = item;
+                Wear(ref m_helmetItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Chest:
-                Unequip(ref m_chestItem);
-                m_chestItem = item;
+                Wear(ref m_chestItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Legs:
-                Unequip(ref m_legItem);
-                m_legItem = item;
+                Wear(ref m_legItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Shoulder:
-                Unequip(ref m_shoulderItem);
-                m_shoulderItem = item;
+                Wear(ref m_shoulderItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Utility:
-                Unequip(ref m_utilityItem);
-                m_utilityItem = item;
+                Wear(ref m_utilityItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Trinket:
-                Unequip(ref m_trinketItem);
-                m_trinketItem = item;
+                Wear(ref m_trinketItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Ammo:
-                Unequip(ref m_ammoItem);
-                m_ammoItem = item;
+                Wear(ref m_ammoItem, item);
                 break;
             default:
                 return false;
         }
         item.m_equipped = true;
         return true;
+    }
+
+    /// <summary>Puts the item into the slot, taking off what was there.</summary>
+    private static void Wear(ref ItemDrop.ItemData slot, ItemDrop.ItemData item)
+    {
+        Unequip(ref slot);
+        slot = item;
     }
 
     public static void Unequip(ref ItemDrop.ItemData slot)

@@ -1,5 +1,4 @@
 // Stand-in for the game's ShieldGenerator: fuel in its ZDO (its default fuel until first set), burning down over game time.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -46,35 +45,23 @@ public class ShieldGenerator : MonoBehaviour
             return;
         }
         ZDO zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong("lastTime", 0L);
-        zdo.Set("lastTime", now);
+        bool elapsed = ZdoFuel.Elapsed(zdo, "lastTime", out float dt);
         float fuel = GetFuel();
-        if (last == 0L || fuel <= 0f || m_secPerFuel <= 0f)
+        if (!elapsed || fuel <= 0f || m_secPerFuel <= 0f)
         {
             return;
         }
-        float dt = (float)((now - last) / (double)TimeSpan.TicksPerSecond);
-        zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - dt / m_secPerFuel));
+        ZdoFuel.Burn(zdo, fuel, dt / m_secPerFuel);
     }
 
     public float GetFuel()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, m_defaultFuel) : m_defaultFuel;
+        return ZdoFuel.Get(m_nview, m_defaultFuel);
     }
 
     /// <summary>Adds one fuel while a whole one still fits.</summary>
     public void RPC_AddFuel(long sender)
     {
-        if (!m_nview.IsOwner())
-        {
-            return;
-        }
-        float fuel = GetFuel();
-        if (fuel > m_maxFuel - 1)
-        {
-            return;
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel + 1f);
+        ZdoFuel.AddOne(m_nview, true, GetFuel(), m_maxFuel);
     }
 }

@@ -57,11 +57,7 @@ public class Smelter : MonoBehaviour
             return;
         }
         ZDO zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong("startTime", 0L);
-        zdo.Set("startTime", now);
-        float dt = last == 0L ? 0f : (float)((now - last) / (double)TimeSpan.TicksPerSecond);
-        if (dt <= 0f)
+        if (!ZdoFuel.Elapsed(zdo, "startTime", out float dt) || dt <= 0f)
         {
             return;
         }
@@ -71,7 +67,7 @@ public class Smelter : MonoBehaviour
             float fuel = GetFuel();
             if (fuel > 0f && m_secPerProduct > 0f)
             {
-                zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - dt / m_secPerProduct * Mathf.Max(1, m_fuelPerProduct)));
+                ZdoFuel.Burn(zdo, fuel, dt / m_secPerProduct * Mathf.Max(1, m_fuelPerProduct));
             }
             return;
         }
@@ -112,7 +108,7 @@ public class Smelter : MonoBehaviour
 
     public float GetFuel()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) : 0f;
+        return ZdoFuel.Get(m_nview, 0f);
     }
 
     /// <summary>Ore waiting to be processed.</summary>
@@ -164,16 +160,7 @@ public class Smelter : MonoBehaviour
     /// <summary>Adds one fuel while a whole one still fits.</summary>
     public void RPC_AddFuel(long sender)
     {
-        if (!m_nview.IsOwner() || !UsesFuel())
-        {
-            return;
-        }
-        float fuel = GetFuel();
-        if (fuel > m_maxFuel - 1)
-        {
-            return;
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel + 1f);
+        ZdoFuel.AddOne(m_nview, UsesFuel(), GetFuel(), m_maxFuel);
     }
 
     /// <summary>Drops the products kept inside at the output point.</summary>

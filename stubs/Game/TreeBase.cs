@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class TreeBase : MonoBehaviour, IDestructible
+public class TreeBase : Breakable
 {
     public float m_health = 200f;
-    public int m_minToolTier;
 
     /// <summary>The log (a TreeLog) that falls when the tree is felled.</summary>
     public GameObject m_logPrefab;
@@ -17,7 +16,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     /// <summary>Stacks dropped beside the tree when it falls (its seeds, resin...).</summary>
     public List<ItemDrop.ItemData> m_dropWhenDestroyed = new List<ItemDrop.ItemData>();
 
-    public ZNetView m_nview;
+    protected override float StartHealth => m_health;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -25,28 +24,10 @@ public class TreeBase : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
     }
 
-    public float GetHealth()
+    /// <summary>Falls the way the hit went: its stump, its log and its drops stay.</summary>
+    protected override void Break(HitData hit)
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-    }
-
-    /// <summary>Only a hit of a high enough tool tier counts, by its chop damage.</summary>
-    public void Damage(HitData hit)
-    {
-        if (m_nview == null || !m_nview.IsValid() || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f)
-        {
-            return;
-        }
-        float health = GetHealth() - hit.m_damage.m_chop;
-        m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
-        if (health <= 0f)
-        {
-            Fall(hit.m_dir);
-        }
-    }
-
-    private void Fall(Vector3 direction)
-    {
+        Vector3 direction = hit.m_dir;
         Vector3 foot = transform.position;
         direction.y = 0f;
         if (direction.sqrMagnitude < 0.01f)

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class TreeLog : MonoBehaviour, IDestructible
+public class TreeLog : Breakable
 {
     public float m_health = 100f;
-    public int m_minToolTier;
 
     /// <summary>Stacks dropped along the log when it breaks (its wood).</summary>
     public List<ItemDrop.ItemData> m_dropWhenDestroyed = new List<ItemDrop.ItemData>();
@@ -15,7 +14,7 @@ public class TreeLog : MonoBehaviour, IDestructible
     public GameObject m_subLogPrefab;
     public Transform[] m_subLogPoints = new Transform[0];
 
-    public ZNetView m_nview;
+    protected override float StartHealth => m_health;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -23,27 +22,8 @@ public class TreeLog : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
     }
 
-    public float GetHealth()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-    }
-
-    /// <summary>Only a hit of a high enough tool tier counts, by its chop damage.</summary>
-    public void Damage(HitData hit)
-    {
-        if (m_nview == null || !m_nview.IsValid() || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f)
-        {
-            return;
-        }
-        float health = GetHealth() - hit.m_damage.m_chop;
-        m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
-        if (health <= 0f)
-        {
-            Break();
-        }
-    }
-
-    private void Break()
+    /// <summary>Splits into its smaller logs and drops its wood.</summary>
+    protected override void Break(HitData hit)
     {
         if (m_subLogPrefab != null)
         {

@@ -36,18 +36,12 @@ namespace StandInHost
         {
             GameObject go = Body(root, prefabName, 1.5f);
             Animated(go, "Crossbow Kolv Attack", "Staff Poke", "Crossbow Kolv Reload", "Idle", "Walk");
-            var humanoid = go.AddComponent<Humanoid>();
-            humanoid.m_name = name;
-            humanoid.m_faction = Character.Faction.Dverger;
-            humanoid.m_health = 200f;
+            var humanoid = AddCharacter<Humanoid>(go, name, Character.Faction.Dverger, 200f);
             humanoid.m_walkSpeed = 2f;
             humanoid.m_runSpeed = 5f;
             GameObject weapon = ItemPrefab("DvergerArbalest");
             humanoid.m_randomWeapon = weapon != null ? new[] { weapon } : new GameObject[0];
-            var ai = go.AddComponent<MonsterAI>();
-            ai.m_viewRange = 20f;
-            ai.m_attackRange = 3f;
-            ai.m_attackInterval = 2f;
+            AddMonsterAI(go, 3f);
             var talk = go.AddComponent<NpcTalk>();
             talk.m_greetRange = 10f;
             talk.m_byeRange = 15f;
@@ -62,10 +56,7 @@ namespace StandInHost
         {
             GameObject go = Body(root, "Player", 1.8f);
             Animated(go, "hammer_Swing", "axe_swing", "swing_hoe", "Interact", "Idle", "Walk");
-            var player = go.AddComponent<Player>();
-            player.m_name = "Player";
-            player.m_faction = Character.Faction.Players;
-            player.m_health = 100f;
+            var player = AddCharacter<Player>(go, "Player", Character.Faction.Players, 100f);
             player.m_walkSpeed = 2f;
             player.m_runSpeed = 7f;
             Register(go);
@@ -74,16 +65,10 @@ namespace StandInHost
         private static void BuildGreydwarf(Transform root)
         {
             GameObject go = Body(root, "Greydwarf", 1.6f);
-            var humanoid = go.AddComponent<Humanoid>();
-            humanoid.m_name = "Greydwarf";
-            humanoid.m_faction = Character.Faction.ForestMonsters;
-            humanoid.m_health = 40f;
+            var humanoid = AddCharacter<Humanoid>(go, "Greydwarf", Character.Faction.ForestMonsters, 40f);
             humanoid.m_walkSpeed = 2f;
             humanoid.m_runSpeed = 4.5f;
-            var ai = go.AddComponent<MonsterAI>();
-            ai.m_viewRange = 20f;
-            ai.m_attackRange = 2f;
-            ai.m_attackInterval = 2f;
+            var ai = AddMonsterAI(go, 2f);
             ai.m_unarmedDamage = new HitData.DamageTypes { m_slash = 10f };
             Register(go);
         }
@@ -91,10 +76,7 @@ namespace StandInHost
         private static void BuildTrainingDummy(Transform root)
         {
             GameObject go = Body(root, "TrainingDummy", 1.8f);
-            var dummy = go.AddComponent<Character>();
-            dummy.m_name = "Training dummy";
-            dummy.m_faction = Character.Faction.TrainingDummy;
-            dummy.m_health = 100000f;
+            AddCharacter<Character>(go, "Training dummy", Character.Faction.TrainingDummy, 100000f);
             Register(go);
         }
 
@@ -112,6 +94,26 @@ namespace StandInHost
             go.AddComponent<Rigidbody>();
             go.AddComponent<ZSyncAnimation>();
             return go;
+        }
+
+        /// <summary>Adds the character (or Humanoid, or Player) with its name, faction and health.</summary>
+        private static T AddCharacter<T>(GameObject go, string name, Character.Faction faction, float health) where T : Character
+        {
+            T character = go.AddComponent<T>();
+            character.m_name = name;
+            character.m_faction = faction;
+            character.m_health = health;
+            return character;
+        }
+
+        /// <summary>Adds the AI: it sees 20 m and attacks within its attack range every 2 s.</summary>
+        private static MonsterAI AddMonsterAI(GameObject go, float attackRange)
+        {
+            var ai = go.AddComponent<MonsterAI>();
+            ai.m_viewRange = 20f;
+            ai.m_attackRange = attackRange;
+            ai.m_attackInterval = 2f;
+            return ai;
         }
 
         /// <summary>The model child with an Animator whose controller holds clips of those names.</summary>

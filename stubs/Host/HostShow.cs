@@ -19,50 +19,17 @@ namespace StandInHost
                 string status = Plain(character.GetHoverText())?.Replace("\n", " / ");
                 text.AppendLine($"  worker {Utils.GetPrefabName(character.gameObject)} at {At(character.transform.position)}: {status}; health {character.GetHealth():0}; carries {Items((character as Humanoid)?.GetInventory())}");
             }
-            foreach (Container container in Live<Container>())
-            {
-                text.AppendLine($"  chest {Name(container)} at {At(container.transform.position)}: {Items(container.GetInventory())}");
-            }
-            foreach (Smelter smelter in Live<Smelter>())
-            {
-                text.AppendLine($"  machine {Name(smelter)} at {At(smelter.transform.position)}: fuel {smelter.GetFuel():0.#}, queue {smelter.GetQueueSize()}, processed {smelter.GetProcessedQueueSize()}");
-            }
-            foreach (CookingStation station in Live<CookingStation>())
-            {
-                text.AppendLine($"  station {Name(station)} at {At(station.transform.position)}: fuel {station.GetFuel():0.#}, free slot {station.GetFreeSlot()}, done {station.HaveDoneItem()}");
-            }
-            foreach (Fireplace fire in Live<Fireplace>())
-            {
-                text.AppendLine($"  fire {Name(fire)} at {At(fire.transform.position)}: fuel {fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel):0.##} of {fire.m_maxFuel}");
-            }
-            foreach (ShieldGenerator shield in Live<ShieldGenerator>())
-            {
-                text.AppendLine($"  shield {Name(shield)} at {At(shield.transform.position)}: fuel {shield.GetFuel():0.##} of {shield.m_maxFuel}");
-            }
-            foreach (SapCollector sap in Live<SapCollector>())
-            {
-                text.AppendLine($"  sap extractor at {At(sap.transform.position)}: level {sap.GetLevel()}");
-            }
-            foreach (Fermenter fermenter in Live<Fermenter>())
-            {
-                text.AppendLine($"  fermenter at {At(fermenter.transform.position)}: content {fermenter.GetContent()}, fermenting {fermenter.GetFermentationTime():0}s");
-            }
-            foreach (Beehive hive in Live<Beehive>())
-            {
-                text.AppendLine($"  beehive at {At(hive.transform.position)}: honey {hive.GetHoneyLevel()}");
-            }
-            foreach (Plant plant in Live<Plant>())
-            {
-                text.AppendLine($"  plant {Name(plant)} at {At(plant.transform.position)}: {plant.GetGrowthText()}");
-            }
-            foreach (Pickable pickable in Live<Pickable>())
-            {
-                text.AppendLine($"  crop {Name(pickable)} at {At(pickable.transform.position)}: {(pickable.m_picked ? "picked" : "ripe")}");
-            }
-            foreach (WearNTear piece in Live<WearNTear>().Where(p => p.GetComponent<Container>() == null))
-            {
-                text.AppendLine($"  piece {Name(piece)} at {At(piece.transform.position)}: health {piece.GetHealthPercentage() * 100f:0}%");
-            }
+            Each<Container>(text, "chest", true, container => Items(container.GetInventory()));
+            Each<Smelter>(text, "machine", true, smelter => $"fuel {smelter.GetFuel():0.#}, queue {smelter.GetQueueSize()}, processed {smelter.GetProcessedQueueSize()}");
+            Each<CookingStation>(text, "station", true, station => $"fuel {station.GetFuel():0.#}, free slot {station.GetFreeSlot()}, done {station.HaveDoneItem()}");
+            Each<Fireplace>(text, "fire", true, fire => $"fuel {fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel):0.##} of {fire.m_maxFuel}");
+            Each<ShieldGenerator>(text, "shield", true, shield => $"fuel {shield.GetFuel():0.##} of {shield.m_maxFuel}");
+            Each<SapCollector>(text, "sap extractor", false, sap => $"level {sap.GetLevel()}");
+            Each<Fermenter>(text, "fermenter", false, fermenter => $"content {fermenter.GetContent()}, fermenting {fermenter.GetFermentationTime():0}s");
+            Each<Beehive>(text, "beehive", false, hive => $"honey {hive.GetHoneyLevel()}");
+            Each<Plant>(text, "plant", true, plant => plant.GetGrowthText());
+            Each<Pickable>(text, "crop", true, pickable => pickable.m_picked ? "picked" : "ripe");
+            Each<WearNTear>(text, "piece", true, piece => $"health {piece.GetHealthPercentage() * 100f:0}%", piece => piece.GetComponent<Container>() == null);
             int stumps = Live<Destructible>().Count(d => d.m_destructibleType == DestructibleType.Tree);
             var loose = Live<ItemDrop>().Where(d => !d.IsPiece()).GroupBy(d => d.m_itemData.m_shared.m_name)
                 .Select(g => $"{g.Sum(d => d.m_itemData.m_stack)} {Localization.instance.Localize(g.Key)}");
@@ -92,6 +59,15 @@ namespace StandInHost
 
         private static IEnumerable<T> Live<T>() where T : Component =>
             Object.FindObjectsOfType<T>().Where(c => c != null && c.gameObject.activeInHierarchy).OrderBy(c => c.transform.position.x).ThenBy(c => c.transform.position.z);
+
+        /// <summary>A line for each live T (only those the filter passes, when given): "  kind name at (x z): state", the name left out unless named.</summary>
+        private static void Each<T>(StringBuilder text, string kind, bool named, System.Func<T, string> state, System.Func<T, bool> filter = null) where T : Component
+        {
+            foreach (T c in filter == null ? Live<T>() : Live<T>().Where(filter))
+            {
+                text.AppendLine($"  {kind}{(named ? " " + Name(c) : "")} at {At(c.transform.position)}: {state(c)}");
+            }
+        }
 
         private static string At(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "({0:0.#} {1:0.#})", p.x, p.z);
 

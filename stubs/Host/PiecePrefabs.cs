@@ -86,10 +86,9 @@ namespace StandInHost
 
             GameObject sap = BuildPiece(root, "piece_sapcollector", "Sap extractor", Piece.PieceCategory.Crafting, null, ("Copper", 5));
             Box(sap, new Vector3(0f, 0.5f, 0f), new Vector3(0.6f, 1f, 0.6f));
-            SapCollector collector = sap.AddComponent<SapCollector>();
+            SapCollector collector = Extractor<SapCollector>(sap);
             collector.m_name = sap.GetComponent<Piece>().m_name;
             collector.m_spawnItem = Item("Sap");
-            collector.m_spawnPoint = Point(sap, "spawnpoint", new Vector3(0f, 0.5f, 1f));
         }
 
         private static Smelter Machine(Transform root, string name, string english, string fuel, int maxFuel, int maxOre, float secPerProduct, params (string Item, int Amount)[] cost)
@@ -167,10 +166,9 @@ namespace StandInHost
 
             GameObject hive = BuildPiece(root, "piece_beehive", "Beehive", Piece.PieceCategory.Misc, null, ("Wood", 10));
             Box(hive, new Vector3(0f, 0.6f, 0f), new Vector3(0.8f, 1.2f, 0.8f));
-            Beehive beehive = hive.AddComponent<Beehive>();
+            Beehive beehive = Extractor<Beehive>(hive);
             beehive.m_name = hive.GetComponent<Piece>().m_name;
             beehive.m_honeyItem = Item("Honey");
-            beehive.m_spawnPoint = Point(hive, "spawnpoint", new Vector3(0f, 0.5f, 1f));
         }
 
         private static CookingStation Station(GameObject go, string fuel, int maxFuel, float secPerFuel)
@@ -357,6 +355,14 @@ namespace StandInHost
             capsule.radius = radius;
             capsule.height = height;
             capsule.direction = direction;
+        }
+
+        /// <summary>Adds the sap extractor or beehive, whose items come out at a spawn point a metre in front.</summary>
+        private static T Extractor<T>(GameObject go) where T : LevelExtractor
+        {
+            T extractor = go.AddComponent<T>();
+            extractor.m_spawnPoint = Point(go, "spawnpoint", new Vector3(0f, 0.5f, 1f));
+            return extractor;
         }
 
         private static Transform Point(GameObject go, string name, Vector3 localPosition)

@@ -184,6 +184,13 @@ namespace UnityEngine
 
         internal void ShapeChanged() => m_cachedAt = -1;
 
+        /// <summary>Sets a field of the shape and marks the shape changed.</summary>
+        internal void SetShape<T>(ref T field, T value)
+        {
+            field = value;
+            ShapeChanged();
+        }
+
         internal void Refresh()
         {
             Transform t = transform;
@@ -257,10 +264,27 @@ namespace UnityEngine
             }
             return Math.Min(f1, f2) <= radius;
         }
+    }
 
-        // ---- box helpers shared by BoxCollider and MeshCollider ----
+    /// <summary>A box given by its center and size (local space): a BoxCollider, or a MeshCollider, which the stand-in has no meshes for.</summary>
+    public abstract class BoxShapedCollider : Collider
+    {
+        [SerializeField] private Vector3 m_center = Vector3.zero;
+        [SerializeField] private Vector3 m_size = Vector3.one;
 
-        internal Bounds BoxBounds(Vector3 center, Vector3 size)
+        public Vector3 center
+        {
+            get => m_center;
+            set => SetShape(ref m_center, value);
+        }
+
+        public Vector3 size
+        {
+            get => m_size;
+            set => SetShape(ref m_size, value);
+        }
+
+        internal override Bounds ComputeWorldShape()
         {
             Vector3 e = size * 0.5f;
             var b = new Bounds(ToWorld(center - e), Vector3.zero);
@@ -269,7 +293,7 @@ namespace UnityEngine
             return b;
         }
 
-        internal Vector3 BoxClosestPoint(Vector3 center, Vector3 size, Vector3 p)
+        internal override Vector3 ClosestPointOnShape(Vector3 p)
         {
             Vector3 local = ToLocal(p);
             var box = new Bounds(center, size);
@@ -277,7 +301,7 @@ namespace UnityEngine
             return ToWorld(box.ClosestPoint(local));
         }
 
-        internal bool BoxRaycast(Vector3 center, Vector3 size, Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             normal = Vector3.up;
             distance = 0f;
@@ -312,76 +336,20 @@ namespace UnityEngine
         }
     }
 
-    public class BoxCollider : Collider
+    public class BoxCollider : BoxShapedCollider
     {
-        [SerializeField] private Vector3 m_center = Vector3.zero;
-        [SerializeField] private Vector3 m_size = Vector3.one;
-
-        public Vector3 center
-        {
-            get => m_center;
-            set
-            {
-                m_center = value;
-                ShapeChanged();
-            }
-        }
-
-        public Vector3 size
-        {
-            get => m_size;
-            set
-            {
-                m_size = value;
-                ShapeChanged();
-            }
-        }
-
-        internal override Bounds ComputeWorldShape() => BoxBounds(m_center, m_size);
-        internal override Vector3 ClosestPointOnShape(Vector3 p) => BoxClosestPoint(m_center, m_size, p);
-
-        internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
-            => BoxRaycast(m_center, m_size, origin, direction, maxDistance, out distance, out normal);
     }
 
     /// <summary>The stand-in has no meshes: a MeshCollider acts as a box given by its center and size (local space).</summary>
-    public class MeshCollider : Collider
+    public class MeshCollider : BoxShapedCollider
     {
         [SerializeField] private bool m_convex;
-        [SerializeField] private Vector3 m_center = Vector3.zero;
-        [SerializeField] private Vector3 m_size = Vector3.one;
 
         public bool convex
         {
             get => m_convex;
             set => m_convex = value;
         }
-
-        public Vector3 center
-        {
-            get => m_center;
-            set
-            {
-                m_center = value;
-                ShapeChanged();
-            }
-        }
-
-        public Vector3 size
-        {
-            get => m_size;
-            set
-            {
-                m_size = value;
-                ShapeChanged();
-            }
-        }
-
-        internal override Bounds ComputeWorldShape() => BoxBounds(m_center, m_size);
-        internal override Vector3 ClosestPointOnShape(Vector3 p) => BoxClosestPoint(m_center, m_size, p);
-
-        internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
-            => BoxRaycast(m_center, m_size, origin, direction, maxDistance, out distance, out normal);
     }
 
     public class SphereCollider : Collider
@@ -394,21 +362,13 @@ namespace UnityEngine
         public Vector3 center
         {
             get => m_center;
-            set
-            {
-                m_center = value;
-                ShapeChanged();
-            }
+            set => SetShape(ref m_center, value);
         }
 
         public float radius
         {
             get => m_radius;
-            set
-            {
-                m_radius = value;
-                ShapeChanged();
-            }
+            set => SetShape(ref m_radius, value);
         }
 
         internal override Bounds ComputeWorldShape()
@@ -457,42 +417,26 @@ namespace UnityEngine
         public Vector3 center
         {
             get => m_center;
-            set
-            {
-                m_center = value;
-                ShapeChanged();
-            }
+            set => SetShape(ref m_center, value);
         }
 
         public float radius
         {
             get => m_radius;
-            set
-            {
-                m_radius = value;
-                ShapeChanged();
-            }
+            set => SetShape(ref m_radius, value);
         }
 
         public float height
         {
             get => m_height;
-            set
-            {
-                m_height = value;
-                ShapeChanged();
-            }
+            set => SetShape(ref m_height, value);
         }
 
         /// <summary>The axis of the capsule: 0 = X, 1 = Y, 2 = Z.</summary>
         public int direction
         {
             get => m_direction;
-            set
-            {
-                m_direction = value;
-                ShapeChanged();
-            }
+            set => SetShape(ref m_direction, value);
         }
 
         /// <summary>The world segment between the centres of the two end spheres, and the world radius.</summary>

@@ -314,13 +314,13 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys
         {
             get => (GradientColorKey[])m_colorKeys.Clone();
-            set => m_colorKeys = Sorted(value);
+            set => m_colorKeys = Sorted(value, k => k.time);
         }
 
         public GradientAlphaKey[] alphaKeys
         {
             get => (GradientAlphaKey[])m_alphaKeys.Clone();
-            set => m_alphaKeys = Sorted(value);
+            set => m_alphaKeys = Sorted(value, k => k.time);
         }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
@@ -332,53 +332,34 @@ namespace UnityEngine
         /// <summary>Linear blend between the keys on each side of time.</summary>
         public Color Evaluate(float time)
         {
-            Color c = Color.white;
-            if (m_colorKeys.Length > 0)
-            {
-                c = m_colorKeys[0].color;
-                for (int i = 0; i < m_colorKeys.Length; i++)
-                {
-                    if (time <= m_colorKeys[i].time)
-                    {
-                        if (i == 0) break;
-                        GradientColorKey a = m_colorKeys[i - 1], b = m_colorKeys[i];
-                        c = Color.Lerp(a.color, b.color, Mathf.InverseLerp(a.time, b.time, time));
-                        break;
-                    }
-                    c = m_colorKeys[i].color;
-                }
-            }
-            float alpha = 1f;
-            if (m_alphaKeys.Length > 0)
-            {
-                alpha = m_alphaKeys[0].alpha;
-                for (int i = 0; i < m_alphaKeys.Length; i++)
-                {
-                    if (time <= m_alphaKeys[i].time)
-                    {
-                        if (i == 0) break;
-                        GradientAlphaKey a = m_alphaKeys[i - 1], b = m_alphaKeys[i];
-                        alpha = Mathf.Lerp(a.alpha, b.alpha, Mathf.InverseLerp(a.time, b.time, time));
-                        break;
-                    }
-                    alpha = m_alphaKeys[i].alpha;
-                }
-            }
-            c.a = alpha;
+            Color c = m_colorKeys.Length > 0 ? Blend(m_colorKeys, time, k => k.time, k => k.color, Color.Lerp) : Color.white;
+            c.a = m_alphaKeys.Length > 0 ? Blend(m_alphaKeys, time, k => k.time, k => k.alpha, Mathf.Lerp) : 1f;
             return c;
         }
 
-        private static GradientColorKey[] Sorted(GradientColorKey[] keys)
+        /// <summary>The value at time over keys sorted by time: the first key's up to its time, the last key's after its time, else the blend of the two keys around time.</summary>
+        private static TValue Blend<TKey, TValue>(TKey[] keys, float time, Func<TKey, float> timeOf, Func<TKey, TValue> valueOf, Func<TValue, TValue, float, TValue> lerp)
         {
-            var copy = (GradientColorKey[])(keys ?? new GradientColorKey[0]).Clone();
-            Array.Sort(copy, (a, b) => a.time.CompareTo(b.time));
-            return copy;
+            TValue value = valueOf(keys[0]);
+            for (int i = 0; i < keys.Length; i++)
+            {
+                if (time <= timeOf(keys[i]))
+                {
+                    if (i == 0) break;
+                    TKey a = keys[i - 1], b = keys[i];
+                    value = lerp(valueOf(a), valueOf(b), Mathf.InverseLerp(timeOf(a), timeOf(b), time));
+                    break;
+                }
+                value = valueOf(keys[i]);
+            }
+            return value;
         }
 
-        private static GradientAlphaKey[] Sorted(GradientAlphaKey[] keys)
+        /// <summary>A copy of the keys (none for null) sorted by time.</summary>
+        private static TKey[] Sorted<TKey>(TKey[] keys, Func<TKey, float> timeOf)
         {
-            var copy = (GradientAlphaKey[])(keys ?? new GradientAlphaKey[0]).Clone();
-            Array.Sort(copy, (a, b) => a.time.CompareTo(b.time));
+            var copy = (TKey[])(keys ?? new TKey[0]).Clone();
+            Array.Sort(copy, (a, b) => timeOf(a).CompareTo(timeOf(b)));
             return copy;
         }
     }
