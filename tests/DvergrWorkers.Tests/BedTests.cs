@@ -1,40 +1,31 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using DvergrWorkers.Beds;
 using DvergrWorkers.Core;
-using Newtonsoft.Json;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     /// <summary>A role's bed and its worker, as the player sees them: spawn, respawn, despawn, hover text, breaks.</summary>
     public class BedTests : IDisposable
     {
-        private static readonly Dictionary<string, string> English = JsonConvert.DeserializeObject<Dictionary<string, string>>(
-            new StreamReader(typeof(WorkerConfig).Assembly.GetManifestResourceStream("DvergrWorkers.Translations.English.json")).ReadToEnd());
-
         private readonly List<string> _log = new List<string>();
         private readonly List<string> _messages = new List<string>();
-        private readonly Action<string> _output = MessageHud.s_output;
+        private readonly IDisposable _listening;
 
         public BedTests()
         {
-            ManualLogSource.LineWritten += OnLogLine;
-            MessageHud.s_output = _messages.Add;
+            _listening = Listen(_log, _messages);
         }
 
         public void Dispose()
         {
-            ManualLogSource.LineWritten -= OnLogLine;
-            MessageHud.s_output = _output;
+            _listening.Dispose();
         }
-
-        private void OnLogLine(string level, string source, string message) => _log.Add(message);
 
         /// <summary>The English text of a key, with its arguments put in.</summary>
         private static string En(string key, params string[] args)
@@ -160,10 +151,7 @@ namespace DvergrWorkers.Tests
             Assert.True(RunUntil(host, () => Workers().Length == 0, 40f));
             Assert.InRange(Time.time - back, 20f, 30f);
             Assert.Contains($"Despawning {role.Name} Dvergr: bed removed", _log);
-            int onGround = UnityEngine.Object.FindObjectsOfType<ItemDrop>()
-                .Where(d => d.m_itemData.m_shared.m_name == wood.m_itemData.m_shared.m_name)
-                .Sum(d => d.m_itemData.m_stack);
-            Assert.Equal(carried, onGround);
+            Assert.Equal(carried, OnGround("Wood"));
         }
 
         [Fact]

@@ -1,14 +1,12 @@
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class CollectorTests
     {
-        private static int Count(GameObject chest, ItemDrop item) =>
-            chest.GetComponent<Container>().GetInventory().CountItems(item.m_itemData.m_shared.m_name);
-
         [Fact]
         public void AMeadBaseInTheInputChestEndsAsMeadInTheOutputChest()
         {

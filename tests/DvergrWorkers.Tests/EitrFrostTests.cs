@@ -2,13 +2,12 @@ using System.Linq;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class EitrFrostTests
     {
-        private static Inventory Chest(GameObject chest) => chest.GetComponent<Container>().GetInventory();
-
         [Fact]
         public void SapTappedFromAnExtractorEndsAsEitrInTheOutputChest()
         {
@@ -27,9 +26,9 @@ namespace DvergrWorkers.Tests
             host.Run(extractor.m_secPerUnit + refinery.m_secPerProduct + 40f);
 
             // No sap was ever in a chest: the eitr came from the extractor.
-            Assert.Equal(0, Chest(input).CountItems(recipe.m_from.m_itemData.m_shared.m_name));
-            Assert.True(Chest(output).CountItems(recipe.m_to.m_itemData.m_shared.m_name) > 0);
-            Assert.True(Chest(input).CountItems(refinery.m_fuelItem.m_itemData.m_shared.m_name) < 5);
+            Assert.Equal(0, Count(input, recipe.m_from));
+            Assert.True(Count(output, recipe.m_to) > 0);
+            Assert.True(Count(input, refinery.m_fuelItem) < 5);
         }
 
         [Fact]

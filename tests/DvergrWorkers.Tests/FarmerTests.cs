@@ -1,40 +1,23 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DvergrWorkers.Roles.Farmer;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class FarmerTests
     {
-        private static string SharedName(string item) =>
-            ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-
-        private static int Count(GameObject chest, string item) =>
-            chest.GetComponent<Container>().GetInventory().CountItems(SharedName(item));
-
         private static List<Plant> Plants() => Object.FindObjectsOfType<Plant>().ToList();
 
         private static bool Cultivated(Vector3 p) => Heightmap.FindHeightmap(p).IsCultivated(p);
 
-        private static Host StartFarm(params (string, string, string)[] config)
-        {
-            // The catalogue is read once per process; each test's world builds new plantings.
-            typeof(PlantCatalogue).GetField("_all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            Host host = Host.Start(new[] { ("Farmer", "TaskInterval", "10") }.Concat(config));
-            host.SetTime(8);
-            host.MovePlayer(10, 5);
-            host.Place("DW_FarmerBed", 10, 10);
-            return host;
-        }
-
         [Fact]
         public void SeedsFromTheInputChestArePlantedOnCultivatedGroundAndARipeCropEndsInTheOutputChest()
         {
-            Host host = StartFarm();
+            Host host = StartPlanter("Farmer");
             GameObject input = host.Place("DW_InputChest", 13, 10);
             GameObject output = host.Place("DW_OutputChest", 13, 12);
             // A small patch: the seeds fill it and stay above the reserve, so the harvest is not
@@ -67,7 +50,7 @@ namespace DvergrWorkers.Tests
         {
             // One planting a batch, on two one-spot patches: the first takes a seed while there are
             // more than the reserve, the second the raw carrot.
-            Host host = StartFarm(("Farmer", "PlantsPerTrip", "1"));
+            Host host = StartPlanter("Farmer", ("Farmer", "PlantsPerTrip", "1"));
             GameObject input = host.Place("DW_InputChest", 13, 10);
             host.Place("DW_OutputChest", 13, 12);
             Heightmap.Cultivate(new Vector3(18f, 0f, 18f), 0.3f);
@@ -89,7 +72,7 @@ namespace DvergrWorkers.Tests
         [Fact]
         public void NothingIsPlantedOrHarvestedOffOpenCultivatedGround()
         {
-            Host host = StartFarm();
+            Host host = StartPlanter("Farmer");
             GameObject input = host.Place("DW_InputChest", 13, 10);
             host.Place("DW_OutputChest", 13, 12);
             // Enough of every crop's seed that only the ground is missing.
@@ -99,16 +82,16 @@ namespace DvergrWorkers.Tests
                 string item = ObjectDB.instance.m_items.First(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_name == shared).name;
                 host.Put(item, WorkerConfig.SeedReserve.Value + 2, 13, 10);
             }
-            int stock = input.GetComponent<Container>().GetInventory().GetAllItems().Sum(i => i.m_stack);
+            int stock = Chest(input).GetAllItems().Sum(i => i.m_stack);
             Pickable wild = host.Place("Pickable_Carrot", 16, 16).GetComponent<Pickable>();
             ItemDrop loose = host.Drop("CarrotSeeds", 3, 8, 16);
 
             host.Run(40);
 
-            FarmerWorker worker = Object.FindObjectsOfType<FarmerWorker>().Single();
+            FarmerWorker worker = Worker<FarmerWorker>();
             Assert.Equal("$dw_status_no_tilled_soil", worker.GetStatus());
             Assert.Empty(Plants());
-            Assert.Equal(stock, input.GetComponent<Container>().GetInventory().GetAllItems().Sum(i => i.m_stack));
+            Assert.Equal(stock, Chest(input).GetAllItems().Sum(i => i.m_stack));
             Assert.True(wild != null && !wild.m_picked);
             Assert.True(loose != null);
 

@@ -3,34 +3,17 @@ using DvergrWorkers.Core;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class MachineTenderTests
     {
-        private static string SharedName(string item) =>
-            ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-
-        private static int Count(GameObject chest, string item) =>
-            chest.GetComponent<Container>().GetInventory().CountItems(SharedName(item));
-
         /// <summary>The role's worker, once its bed has spawned it.</summary>
         private static WorkerBrain WorkerOf(Host host, string role)
         {
             host.Run(1f);
             return Object.FindObjectsOfType<WorkerBrain>().Single(w => w.Role.Name == role);
-        }
-
-        /// <summary>Runs until the worker has been in a round and finished it (at most the given seconds).</summary>
-        private static void RunOneRound(Host host, WorkerBrain worker, float limit = 120f)
-        {
-            bool started = false;
-            for (float t = 0f; t < limit && !(started && !worker.IsWorking); t += 0.5f)
-            {
-                host.Run(0.5f);
-                started |= worker.IsWorking;
-            }
-            Assert.True(started && !worker.IsWorking);
         }
 
         [Theory]
@@ -81,7 +64,7 @@ namespace DvergrWorkers.Tests
             host.Put(first, firstOre, 13, 10);
             WorkerBrain worker = WorkerOf(host, "Blacksmith");
 
-            RunOneRound(host, worker);
+            RunRound(host, worker, 120f);
 
             // Full, with nothing made yet, and the rest left in the chest: the first recipe's ore
             // all taken, the second's only what room was left.

@@ -4,17 +4,12 @@ using DvergrWorkers.Roles.Refueler;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class RefuelerTests
     {
-        private static int Count(GameObject chest, string item) =>
-            chest.GetComponent<Container>().GetInventory().CountItems(SharedName(item));
-
-        private static string SharedName(string item) =>
-            ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-
         private static void SetFuel(Fireplace fire, float fuel) => fire.m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel);
 
         [Fact]
@@ -60,7 +55,7 @@ namespace DvergrWorkers.Tests
                 Assert.True(fire.GetFuel() <= fuel);
             }
             // The wood fire done, the next round finds only the torch low, with no resin to hand.
-            RefuelerWorker worker = Object.FindObjectsOfType<RefuelerWorker>().Single();
+            RefuelerWorker worker = Worker<RefuelerWorker>();
             Assert.Equal(Text.Of("$dw_status_waiting_for", torch.m_fuelItem.m_itemData.m_shared.m_name), worker.GetStatus());
         }
     }

@@ -1,34 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using BepInEx.Logging;
 using DvergrWorkers.Core;
 using DvergrWorkers.Roles.Repair;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class RepairTests
     {
-        private static RepairWorker Worker() => UnityEngine.Object.FindObjectsOfType<RepairWorker>().Single();
-
-        private static void RunUntil(Host host, Func<bool> done, float within)
-        {
-            for (float left = within; left > 0f && !done(); left -= Host.FrameTime) host.Run(Host.FrameTime);
-            Assert.True(done());
-        }
-
-        /// <summary>Runs until the worker has begun a round and ended it, within the given game time each.</summary>
-        private static void RunRound(Host host, WorkerBrain worker, float within)
-        {
-            RunUntil(host, () => worker.IsWorking, within);
-            RunUntil(host, () => !worker.IsWorking, within);
-            // The idle status shows from the next frame on.
-            host.Run(Host.FrameTime);
-        }
-
         [Fact]
         public void ADamagedPieceInTheAreaIsBackToFullHealthAfterARound()
         {
@@ -39,10 +22,10 @@ namespace DvergrWorkers.Tests
             Assert.True(wall.GetHealthPercentage() < 1f);
             host.Run(1);
 
-            RunRound(host, Worker(), 30);
+            RunRound(host, Worker<RepairWorker>(), 30, toEnd: 30);
 
             Assert.Equal(1f, wall.GetHealthPercentage());
-            Assert.Equal(Text.Of("$dw_status_idle_repaired", 1), Worker().GetStatus());
+            Assert.Equal(Text.Of("$dw_status_idle_repaired", 1), Worker<RepairWorker>().GetStatus());
         }
 
         [Fact]
@@ -69,16 +52,16 @@ namespace DvergrWorkers.Tests
                 host.Damage(outsideX, 10, 30);
                 host.Damage(10, 18, 30);
                 host.Run(1);
-                RepairWorker worker = Worker();
+                RepairWorker worker = Worker<RepairWorker>();
 
                 // Damaged once the round has begun: it waits for the next round.
-                RunUntil(host, () => worker.IsWorking, 30);
+                Assert.True(RunUntil(host, () => worker.IsWorking, 30));
                 host.Damage(4, 14, 30);
-                RunRound(host, worker, 30);
+                RunRound(host, worker, 30, toEnd: 30);
                 Assert.Equal(1f, mine.GetHealthPercentage());
                 Assert.True(later.GetHealthPercentage() < 1f);
 
-                RunRound(host, worker, 30);
+                RunRound(host, worker, 30, toEnd: 30);
                 Assert.Equal(1f, later.GetHealthPercentage());
                 Assert.Equal(new[] { "Repair round started with 1 damaged pieces", "Repair round started with 1 damaged pieces" }, started);
                 Assert.True(outside.GetHealthPercentage() < 1f);

@@ -1,15 +1,14 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using DvergrWorkers.Core;
 using DvergrWorkers.Logistics;
 using DvergrWorkers.Prefabs;
 using HarmonyLib;
-using Newtonsoft.Json;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
@@ -20,15 +19,13 @@ namespace DvergrWorkers.Tests
         {
             Host.Start();
 
-            var english = JsonConvert.DeserializeObject<Dictionary<string, string>>(new StreamReader(
-                typeof(WorkerConfig).Assembly.GetManifestResourceStream("DvergrWorkers.Translations.English.json")).ReadToEnd());
             List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
             var registered = WorkerRoles.All.Select(r => r.BedPrefab).Concat(new[] { "DW_InputChest", "DW_OutputChest" }).ToList();
             Assert.Equal(14, registered.Count);
             foreach (string name in registered)
             {
                 Piece piece = hammer.Single(p => p.name == name).GetComponent<Piece>();
-                Assert.Equal(english[piece.m_name.Substring(1)], Localization.instance.Localize(piece.m_name));
+                Assert.Equal(English[piece.m_name.Substring(1)], Localization.instance.Localize(piece.m_name));
             }
 
             foreach (WorkerRole role in WorkerRoles.All)

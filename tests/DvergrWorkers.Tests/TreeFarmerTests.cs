@@ -1,40 +1,23 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DvergrWorkers.Roles.Farmer;
 using DvergrWorkers.Roles.TreeFarmer;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class TreeFarmerTests
     {
-        private static string SharedName(string item) =>
-            ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-
-        private static int Count(GameObject chest, string item) =>
-            chest.GetComponent<Container>().GetInventory().CountItems(SharedName(item));
-
         private static List<Plant> Saplings() =>
             Object.FindObjectsOfType<Plant>().Where(p => PlantCatalogue.Of(p.gameObject).IsTree).ToList();
-
-        private static Host StartForest(params (string, string, string)[] config)
-        {
-            // The catalogue is read once per process; each test's world builds new plantings.
-            typeof(PlantCatalogue).GetField("_all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            Host host = Host.Start(new[] { ("TreeFarmer", "TaskInterval", "10") }.Concat(config));
-            host.SetTime(8);
-            host.MovePlayer(10, 5);
-            host.Place("DW_TreeFarmerBed", 10, 10);
-            return host;
-        }
 
         [Fact]
         public void TreeSeedsFromTheInputChestEndAsSaplingsInTheArea()
         {
-            Host host = StartForest();
+            Host host = StartPlanter("TreeFarmer");
             GameObject input = host.Place("DW_InputChest", 13, 10);
             host.Put("BeechSeeds", 3, 13, 10);
             host.Put("PineCone", 2, 13, 10);
@@ -50,14 +33,14 @@ namespace DvergrWorkers.Tests
             {
                 Assert.True(Utils.DistanceXZ(sapling.transform.position, home) <= WorkerConfig.JobRadius.Value);
             }
-            TreeFarmerWorker worker = Object.FindObjectsOfType<TreeFarmerWorker>().Single();
+            TreeFarmerWorker worker = Worker<TreeFarmerWorker>();
             Assert.Equal("$dw_status_waiting_for_tree_seeds", worker.GetStatus());
         }
 
         [Fact]
         public void SaplingsKeepClearOfPiecesAndCultivatedGroundAndStopAtMaxTrees()
         {
-            Host host = StartForest(("TreeFarmer", "MaxTrees", "6"));
+            Host host = StartPlanter("TreeFarmer", ("TreeFarmer", "MaxTrees", "6"));
             GameObject input = host.Place("DW_InputChest", 13, 10);
             host.Place("wood_wall", 10, 18);
             Heightmap.Cultivate(new Vector3(2f, 0f, 6f), 2.5f);
@@ -78,7 +61,7 @@ namespace DvergrWorkers.Tests
                 Assert.All(pieces, piece => Assert.True(Utils.DistanceXZ(piece.transform.position, p) >= clearance));
                 Assert.False(Heightmap.FindHeightmap(p).IsCultivated(p));
             }
-            TreeFarmerWorker worker = Object.FindObjectsOfType<TreeFarmerWorker>().Single();
+            TreeFarmerWorker worker = Worker<TreeFarmerWorker>();
             Assert.Equal("$dw_status_forest_full", worker.GetStatus());
         }
     }

@@ -6,16 +6,14 @@ using DvergrWorkers.Roles.Woodcutter;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
     public class WoodcutterTests
     {
-        private static string SharedName(string item) =>
-            ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-
         private static Dictionary<string, int> Contents(GameObject chest) =>
-            chest.GetComponent<Container>().GetInventory().GetAllItems()
+            Chest(chest).GetAllItems()
                 .GroupBy(i => i.m_shared.m_name).ToDictionary(g => g.Key, g => g.Sum(i => i.m_stack));
 
         /// <summary>What a tree, log or stump prefab gives once chopped all the way down, by shared name.</summary>
@@ -51,20 +49,6 @@ namespace DvergrWorkers.Tests
         private static int Logs() => UnityEngine.Object.FindObjectsOfType<TreeLog>().Length;
         private static int Stumps() => UnityEngine.Object.FindObjectsOfType<Destructible>().Count(d => d.m_destructibleType == DestructibleType.Tree);
 
-        private static WoodcutterWorker Worker() => UnityEngine.Object.FindObjectsOfType<WoodcutterWorker>().Single();
-
-        /// <summary>Runs until the worker has begun a round and ended it, within the given game time.</summary>
-        private static void RunRound(Host host, WorkerBrain worker, float within)
-        {
-            float left = within;
-            for (; left > 0f && !worker.IsWorking; left -= Host.FrameTime) host.Run(Host.FrameTime);
-            Assert.True(worker.IsWorking, "no round started");
-            for (; left > 0f && worker.IsWorking; left -= Host.FrameTime) host.Run(Host.FrameTime);
-            Assert.False(worker.IsWorking, "the round did not end");
-            // The idle status shows from the next frame on.
-            host.Run(Host.FrameTime);
-        }
-
         [Fact]
         public void ATreeInTheAreaIsFelledSplitClearedAndItsWoodEndsInTheOutputChest()
         {
@@ -75,13 +59,13 @@ namespace DvergrWorkers.Tests
             Dictionary<string, int> expected = Yield(ZNetScene.instance.GetPrefab("Pine1"));
 
             host.Run(1);
-            RunRound(host, Worker(), 80);
+            RunRound(host, Worker<WoodcutterWorker>(), 80);
 
             Assert.Equal(0, Trees());
             Assert.Equal(0, Logs());
             Assert.Equal(0, Stumps());
             Assert.Equal(expected.OrderBy(e => e.Key), Contents(chest).OrderBy(e => e.Key));
-            Assert.Equal(Text.Of("$dw_status_idle_delivered_wood", expected.Values.Sum()), Worker().GetStatus());
+            Assert.Equal(Text.Of("$dw_status_idle_delivered_wood", expected.Values.Sum()), Worker<WoodcutterWorker>().GetStatus());
         }
 
         [Fact]
@@ -94,7 +78,7 @@ namespace DvergrWorkers.Tests
 
             host.Run(30);
 
-            WoodcutterWorker worker = Worker();
+            WoodcutterWorker worker = Worker<WoodcutterWorker>();
             Assert.False(worker.IsWorking);
             Assert.Equal(1, Trees());
             Assert.Equal("$dw_status_needs_output_chest", worker.GetStatus());
@@ -119,7 +103,7 @@ namespace DvergrWorkers.Tests
             host.Place("Beech_Stub", 20, 4);
             int quota = WorkerConfig.TreesPerRound.Value;
             host.Run(1);
-            WoodcutterWorker worker = Worker();
+            WoodcutterWorker worker = Worker<WoodcutterWorker>();
 
             RunRound(host, worker, 60);
             Assert.Equal(2 - quota, Trees());
@@ -149,7 +133,7 @@ namespace DvergrWorkers.Tests
             string woodName = SharedName("Wood");
 
             host.Run(1);
-            RunRound(host, Worker(), 80);
+            RunRound(host, Worker<WoodcutterWorker>(), 80);
 
             Assert.Equal(new Dictionary<string, int> { [SharedName("Stone")] = 5 }, Contents(stone));
             Assert.Equal(new Dictionary<string, int> { [woodName] = 5 + yield[woodName] }, Contents(wood));
@@ -166,7 +150,7 @@ namespace DvergrWorkers.Tests
             host.Place("Beech1", 10, 18);
             host.Place("Beech1", 18, 16);
             host.Run(1);
-            WoodcutterWorker worker = Worker();
+            WoodcutterWorker worker = Worker<WoodcutterWorker>();
             string wood = SharedName("Wood");
 
             RunRound(host, worker, 60);
@@ -194,7 +178,7 @@ namespace DvergrWorkers.Tests
             host.Place("Beech1", 32, -4);
 
             host.Run(12);
-            Assert.True(Worker().IsWorking);
+            Assert.True(Worker<WoodcutterWorker>().IsWorking);
             Assert.False(UnreachableSpots.IsKnown(pondTree));
 
             host.Run(40);

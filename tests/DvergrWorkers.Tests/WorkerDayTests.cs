@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using DvergrWorkers.Beds;
 using DvergrWorkers.Core;
 using StandInHost;
 using UnityEngine;
 using Xunit;
+using static DvergrWorkers.Tests.TestWorld;
 
 namespace DvergrWorkers.Tests
 {
@@ -15,31 +15,16 @@ namespace DvergrWorkers.Tests
     {
         private readonly List<string> _log = new List<string>();
         private readonly List<string> _said = new List<string>();
-        private readonly Action<string> _output = MessageHud.s_output;
+        private readonly IDisposable _listening;
 
         public WorkerDayTests()
         {
-            ManualLogSource.LineWritten += OnLogLine;
-            MessageHud.s_output = _said.Add;
+            _listening = Listen(_log, _said);
         }
 
         public void Dispose()
         {
-            ManualLogSource.LineWritten -= OnLogLine;
-            MessageHud.s_output = _output;
-        }
-
-        private void OnLogLine(string level, string source, string message) => _log.Add(message);
-
-        private static WorkerBrain Worker() => Assert.Single(UnityEngine.Object.FindObjectsOfType<WorkerBrain>());
-
-        private static bool RunUntil(Host host, Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += Host.FrameTime)
-            {
-                host.Run(Host.FrameTime);
-            }
-            return done();
+            _listening.Dispose();
         }
 
         /// <summary>Moves a character at once, as a push or a fall would.</summary>
@@ -49,19 +34,7 @@ namespace DvergrWorkers.Tests
             character.GetComponent<Rigidbody>().position = to;
         }
 
-        private static string Hover(Host host, Vector3 at) => Host.Plain(host.Hover(at.x, at.z));
-
-        private static string En(string token) => Localization.instance.Localize(token);
-
-        private static int OnGround(string item)
-        {
-            string name = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-            return UnityEngine.Object.FindObjectsOfType<ItemDrop>()
-                .Where(d => d.m_itemData.m_shared.m_name == name).Sum(d => d.m_itemData.m_stack);
-        }
-
-        private static int Carried(WorkerBrain worker, string item) => worker.GetComponent<Humanoid>().GetInventory()
-            .CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+        private static int Carried(WorkerBrain worker, string item) => worker.GetComponent<Humanoid>().GetInventory().CountItems(SharedName(item));
 
         /// <summary>A woodcutter with an output chest and one tree far enough off for its round to take a while.</summary>
         private static (Host Host, Vector3 Home) Woodcutter(params (string, string, string)[] config)
@@ -132,7 +105,7 @@ namespace DvergrWorkers.Tests
             Teleport(worker, home + new Vector3(leash + 4f, 0f, 0f));
             host.Run(0.5f);
             Assert.Equal("$dw_status_heading_back_to_bed", worker.GetStatus());
-            Assert.Equal("Heading back to bed", Hover(host, worker.transform.position).Split('\n')[0]);
+            Assert.Equal("Heading back to bed", Hover(host, worker.transform.position)[0]);
             Assert.True(RunUntil(host, () => Utils.DistanceXZ(worker.transform.position, home) <= leash, 6f));
             host.Run(0.5f);
             Assert.NotEqual("$dw_status_heading_back_to_bed", worker.GetStatus());
@@ -188,7 +161,7 @@ namespace DvergrWorkers.Tests
             Assert.False(body.IsItemEquiped(weapon));
             Assert.NotEqual(Quaternion.identity, model.localRotation);
             Vector3 beside = worker.transform.position + (worker.transform.position - home).normalized * 0.5f;
-            Assert.Equal("Sleeping", Hover(host, beside).Split('\n')[0]);
+            Assert.Equal("Sleeping", Hover(host, beside)[0]);
 
             host.SetTime(6f);
             host.Run(0.5f);
@@ -407,7 +380,7 @@ namespace DvergrWorkers.Tests
             ZoneSystem.instance.AddPond(start, 8f, 3f);
             host.Run(0.5f);
             Assert.True(body.IsSwimming());
-            Assert.Equal("Getting out of the water", Hover(host, worker.transform.position).Split('\n')[0]);
+            Assert.Equal("Getting out of the water", Hover(host, worker.transform.position)[0]);
 
             Assert.True(RunUntil(host, () => !body.IsSwimming(), 10f), "still swimming");
             Assert.InRange(Utils.DistanceXZ(worker.transform.position, start), 8f - 2f, 8f);
