@@ -61,11 +61,6 @@ public class Fireplace : MonoBehaviour
         return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_state, 1) == 1;
     }
 
-    public bool IsBurning()
-    {
-        return m_infiniteFuel || (IsOn() && GetFuel() > 0f);
-    }
-
     /// <summary>Adds one fuel while a whole one still fits.</summary>
     public void RPC_AddFuel(long sender)
     {

@@ -64,12 +64,6 @@ public class Heightmap : MonoBehaviour
         FindHeightmap(centre)?.m_cultivated.Add(new Disc { m_centre = centre, m_radius = radius });
     }
 
-    /// <summary>Paves the ground within radius of the centre, as the hoe's path does.</summary>
-    public static void Pave(Vector3 centre, float radius)
-    {
-        FindHeightmap(centre)?.m_paved.Add(new Disc { m_centre = centre, m_radius = radius });
-    }
-
     public Biome GetBiome(Vector3 point) => m_biome;
 
     public bool IsCultivated(Vector3 worldPos) => InAny(m_cultivated, worldPos);

@@ -238,7 +238,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
             public int m_toolTier;
             public bool m_useDurability;
             public float m_maxDurability = 100f;

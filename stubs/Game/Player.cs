@@ -35,8 +35,6 @@ public class Player : Humanoid
         }
     }
 
-    public void SetLocalPlayer() => m_localPlayer = this;
-
     public override bool IsPlayer() => true;
 
     public long GetPlayerID() => m_playerID;

@@ -26,10 +26,6 @@ public class ZDO
 
     public int GetPrefab() => m_prefab;
 
-    public void SetPrefab(int prefab) => m_prefab = prefab;
-
-    public long GetOwner() => m_owner;
-
     public void SetOwner(long owner) => m_owner = owner;
 
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();

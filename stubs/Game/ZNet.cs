@@ -24,6 +24,4 @@ public class ZNet : MonoBehaviour
 
     /// <summary>The epoch plus the seconds the world has run.</summary>
     public DateTime GetTime() => s_epoch.AddTicks((long)(Time.timeAsDouble * TimeSpan.TicksPerSecond));
-
-    public bool IsServer() => true;
 }

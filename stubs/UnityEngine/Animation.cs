@@ -42,8 +42,6 @@ namespace UnityEngine
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
-        public int overridesCount => BaseClips().Length;
-
         private AnimationClip[] BaseClips() => runtimeAnimatorController != null ? runtimeAnimatorController.animationClips : new AnimationClip[0];
 
         public AnimationClip this[AnimationClip originalClip]
@@ -112,7 +110,6 @@ namespace UnityEngine
     {
         [SerializeField] private RuntimeAnimatorController m_controller;
         private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
-        private readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
         private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
 
         public RuntimeAnimatorController runtimeAnimatorController
@@ -124,12 +121,9 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
 
         public void SetTrigger(string name) => m_bools[name] = true;
-        public void ResetTrigger(string name) => m_bools[name] = false;
         public void SetBool(string name, bool value) => m_bools[name] = value;
         public bool GetBool(string name) => m_bools.TryGetValue(name, out bool v) && v;
         public void SetFloat(string name, float value) => m_floats[name] = value;
         public float GetFloat(string name) => m_floats.TryGetValue(name, out float v) ? v : 0f;
-        public void SetInteger(string name, int value) => m_ints[name] = value;
-        public int GetInteger(string name) => m_ints.TryGetValue(name, out int v) ? v : 0;
     }
 }

@@ -60,8 +60,6 @@ namespace UnityEngine
                 if (this is MonoBehaviour behaviour) Engine.EnabledChanged(behaviour);
             }
         }
-
-        public bool isActiveAndEnabled => m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy;
     }
 
     /// <summary>Gets Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable and OnDestroy by name from Engine.</summary>

@@ -1,16 +1,10 @@
-// Stand-in for UnityEngine.Debug: log lines to the console (errors and exceptions to stderr).
+// Stand-in for UnityEngine.Debug: errors go to stderr.
 using System;
 
 namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void Log(object message, Object context) => Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => Console.Out.WriteLine("Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 }

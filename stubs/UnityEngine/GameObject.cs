@@ -58,8 +58,6 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => this.tag == tag;
 
-        public bool activeSelf => m_activeSelf;
-
         public bool activeInHierarchy
         {
             get

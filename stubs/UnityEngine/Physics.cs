@@ -78,8 +78,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -95,9 +93,7 @@ namespace UnityEngine
     /// <summary>Holds its body state; there is no simulation (movers move their transforms). position/rotation are the transform's.</summary>
     public class Rigidbody : Component
     {
-        [SerializeField] private float m_mass = 1f;
         [SerializeField] private bool m_useGravity = true;
-        [SerializeField] private bool m_isKinematic;
 
         public Vector3 position
         {
@@ -114,22 +110,10 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
 
-        public float mass
-        {
-            get => m_mass;
-            set => m_mass = value;
-        }
-
         public bool useGravity
         {
             get => m_useGravity;
             set => m_useGravity = value;
-        }
-
-        public bool isKinematic
-        {
-            get => m_isKinematic;
-            set => m_isKinematic = value;
         }
     }
 
@@ -614,7 +598,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
         /// <summary>Whether queries with QueryTriggerInteraction.UseGlobal see triggers.</summary>
         public static bool queriesHitTriggers = true;
@@ -629,10 +612,12 @@ namespace UnityEngine
             return true;
         }
 
-        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, bool nearestOnly)
+        /// <summary>The nearest hit along the ray among the colliders on the mask.</summary>
+        private static bool Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, out RaycastHit nearest)
         {
-            var hits = new List<RaycastHit>();
-            if (direction.sqrMagnitude < 1E-12f || maxDistance < 0f) return hits;
+            nearest = default;
+            bool found = false;
+            if (direction.sqrMagnitude < 1E-12f || maxDistance < 0f) return false;
             direction = direction.normalized;
             // The segment's box (the ray's reach, capped) rejects far colliders cheaply.
             float reach = Math.Min(maxDistance, 1E5f);
@@ -651,34 +636,20 @@ namespace UnityEngine
                     if (!b.IntersectRay(origin, direction, out float enter) || enter > maxDistance) continue;
                 }
                 if (!c.RaycastShape(origin, direction, maxDistance, out float distance, out Vector3 normal)) continue;
-                if (nearestOnly && hits.Count > 0)
-                {
-                    if (distance >= hits[0].distance) continue;
-                    hits.Clear();
-                }
-                hits.Add(new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = c });
+                if (found && distance >= nearest.distance) continue;
+                nearest = new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = c };
+                found = true;
             }
-            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
-            return hits;
+            return found;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true).Count > 0;
+            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, out _);
 
-        /// <summary>The nearest hit along the ray among the colliders on the mask.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-
-        /// <summary>Every collider the ray hits, nearest first.</summary>
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
+            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

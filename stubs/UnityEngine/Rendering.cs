@@ -14,28 +14,8 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        [SerializeField] private float m_fieldOfView = 60f;
-        [SerializeField] private float m_nearClipPlane = 0.3f;
-        [SerializeField] private float m_farClipPlane = 1000f;
-
         /// <summary>Vertical field of view in degrees.</summary>
-        public float fieldOfView
-        {
-            get => m_fieldOfView;
-            set => m_fieldOfView = value;
-        }
-
-        public float nearClipPlane
-        {
-            get => m_nearClipPlane;
-            set => m_nearClipPlane = value;
-        }
-
-        public float farClipPlane
-        {
-            get => m_farClipPlane;
-            set => m_farClipPlane = value;
-        }
+        [SerializeField] private float m_fieldOfView = 60f;
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera"; failing that, the first enabled camera.</summary>
         public static Camera main
@@ -241,11 +221,6 @@ namespace UnityEngine
             Array.Copy(colors, m_pixels, colors.Length);
         }
 
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
-
-        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
         /// <summary>Nothing to upload: the stand-in has no GPU copy, the pixels are already held.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
@@ -323,38 +298,6 @@ namespace UnityEngine
             set => m_alphaKeys = Sorted(value, k => k.time);
         }
 
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
-        /// <summary>Linear blend between the keys on each side of time.</summary>
-        public Color Evaluate(float time)
-        {
-            Color c = m_colorKeys.Length > 0 ? Blend(m_colorKeys, time, k => k.time, k => k.color, Color.Lerp) : Color.white;
-            c.a = m_alphaKeys.Length > 0 ? Blend(m_alphaKeys, time, k => k.time, k => k.alpha, Mathf.Lerp) : 1f;
-            return c;
-        }
-
-        /// <summary>The value at time over keys sorted by time: the first key's up to its time, the last key's after its time, else the blend of the two keys around time.</summary>
-        private static TValue Blend<TKey, TValue>(TKey[] keys, float time, Func<TKey, float> timeOf, Func<TKey, TValue> valueOf, Func<TValue, TValue, float, TValue> lerp)
-        {
-            TValue value = valueOf(keys[0]);
-            for (int i = 0; i < keys.Length; i++)
-            {
-                if (time <= timeOf(keys[i]))
-                {
-                    if (i == 0) break;
-                    TKey a = keys[i - 1], b = keys[i];
-                    value = lerp(valueOf(a), valueOf(b), Mathf.InverseLerp(timeOf(a), timeOf(b), time));
-                    break;
-                }
-                value = valueOf(keys[i]);
-            }
-            return value;
-        }
-
         /// <summary>A copy of the keys (none for null) sorted by time.</summary>
         private static TKey[] Sorted<TKey>(TKey[] keys, Func<TKey, float> timeOf)
         {
@@ -365,7 +308,7 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Holds its materials. materials gives per-renderer copies, made on the first read; sharedMaterial(s) the originals.
+    /// Holds its materials. materials gives per-renderer copies, made on the first read; sharedMaterial the original.
     /// The stand-in has no meshes: localBounds is the mesh's box in local space (default a 1 m cube at the origin).
     /// </summary>
     public class Renderer : Component
@@ -401,16 +344,6 @@ namespace UnityEngine
             set
             {
                 m_materials = new[] { value };
-                m_instanced = false;
-            }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])m_materials.Clone();
-            set
-            {
-                m_materials = (Material[])(value ?? new Material[0]).Clone();
                 m_instanced = false;
             }
         }
@@ -477,8 +410,6 @@ namespace UnityEngine
     {
         [SerializeField] private Vector3[] m_positions = new Vector3[0];
         [SerializeField] private float m_widthMultiplier = 1f;
-        [SerializeField] private float m_startWidth = 1f;
-        [SerializeField] private float m_endWidth = 1f;
         [SerializeField] private Gradient m_colorGradient = new Gradient();
         [SerializeField] private LineAlignment m_alignment = LineAlignment.View;
         [SerializeField] private LineTextureMode m_textureMode = LineTextureMode.Stretch;
@@ -502,29 +433,10 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
         public Vector3 GetPosition(int index) => m_positions[index];
 
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_positions.Length);
-            Array.Copy(m_positions, positions, n);
-            return n;
-        }
-
         public float widthMultiplier
         {
             get => m_widthMultiplier;
             set => m_widthMultiplier = value;
-        }
-
-        public float startWidth
-        {
-            get => m_startWidth;
-            set => m_startWidth = value;
-        }
-
-        public float endWidth
-        {
-            get => m_endWidth;
-            set => m_endWidth = value;
         }
 
         public Gradient colorGradient

@@ -126,10 +126,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => m_children.Count;
-
-        public Transform GetChild(int index) => m_children[index];
-
         public IEnumerator GetEnumerator() => new List<Transform>(m_children).GetEnumerator();
 
         /// <summary>A direct child by name, or a path of names separated by '/'.</summary>
@@ -208,12 +204,6 @@ namespace UnityEngine
             Touch();
         }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
 
         public Vector3 TransformPoint(Vector3 position)
@@ -230,11 +220,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        /// <summary>A vector with scale and rotation applied (no translation).</summary>
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);

@@ -31,19 +31,10 @@ namespace UnityEngine.UI
             get => m_Material;
             set => m_Material = value;
         }
-
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] private bool m_Maskable = true;
-
-        public bool maskable
-        {
-            get => m_Maskable;
-            set => m_Maskable = value;
-        }
     }
 
     public class Image : MaskableGraphic
