@@ -22,7 +22,7 @@ namespace StandInHost
             Each<Container>(text, "chest", true, container => Items(container.GetInventory()));
             Each<Smelter>(text, "machine", true, smelter => $"fuel {smelter.GetFuel():0.#}, queue {smelter.GetQueueSize()}, processed {smelter.GetProcessedQueueSize()}");
             Each<CookingStation>(text, "station", true, station => $"fuel {station.GetFuel():0.#}, free slot {station.GetFreeSlot()}, done {station.HaveDoneItem()}");
-            Each<Fireplace>(text, "fire", true, fire => $"fuel {fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel):0.##} of {fire.m_maxFuel}");
+            Each<Fireplace>(text, "fire", true, fire => $"fuel {fire.GetFuel():0.##} of {fire.m_maxFuel}");
             Each<ShieldGenerator>(text, "shield", true, shield => $"fuel {shield.GetFuel():0.##} of {shield.m_maxFuel}");
             Each<SapCollector>(text, "sap extractor", false, sap => $"level {sap.GetLevel()}");
             Each<Fermenter>(text, "fermenter", false, fermenter => $"content {fermenter.GetContent()}, fermenting {fermenter.GetFermentationTime():0}s");

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DvergrWorkers.Core;
 using DvergrWorkers.Logistics;
 using DvergrWorkers.Prefabs;
