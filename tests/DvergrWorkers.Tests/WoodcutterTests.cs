@@ -141,7 +141,7 @@ namespace DvergrWorkers.Tests
         }
 
         [Fact]
-        public void AFullOutputChestEndsTheRoundAndNoMoreTreesAreFelledUntilThereIsRoom()
+        public void AFullOutputChestEndsTheRoundAndNoMoreTreesOrStumpsAreCutUntilThereIsRoom()
         {
             Host host = Host.Start(new[] { ("Woodcutter", "TaskInterval", "20"), ("Woodcutter", "TreesPerRound", "1") });
             host.Place("DW_WoodcutterBed", 10, 10);
@@ -159,9 +159,11 @@ namespace DvergrWorkers.Tests
             int carried = worker.Logistics.Carried.CountItems(wood);
             Assert.True(carried > 0);
 
-            // Still carrying the first tree's wood, the next round fells nothing.
+            // Still carrying the first tree's wood, the next round fells nothing and clears no stump.
+            host.Place("Beech_Stub", 4, 14);
             RunRound(host, worker, 40);
             Assert.Equal(1, Trees());
+            Assert.Equal(1, Stumps());
             Assert.Equal("$dw_reason_output_full", worker.GetStatus());
             Assert.Equal(carried, worker.Logistics.Carried.CountItems(wood));
         }

@@ -306,9 +306,9 @@ namespace DvergrWorkers.Roles.Woodcutter
                     Consider(drop.gameObject, TargetKind.Drop, true, from, -CleanupBonus,
                         ref best, ref target, ref kind);
 
-            // Stumps and trees drop out once their quota is met, trees also once this round's
-            // delivery is blocked; logs and wood drops are always considered.
-            if (_stumpsCleared < WorkerConfig.StumpsPerRound.Value)
+            // Stumps and trees drop out once their quota is met or this round's delivery is
+            // blocked; logs and wood drops are always considered.
+            if (!_deliveryBlocked && _stumpsCleared < WorkerConfig.StumpsPerRound.Value)
                 foreach (var stump in Scene.Stumps.All)
                     Consider(stump.gameObject, TargetKind.Stump, stump.m_minToolTier <= tier, from, StumpPenalty,
                         ref best, ref target, ref kind);
@@ -503,8 +503,8 @@ namespace DvergrWorkers.Roles.Woodcutter
                 // cannot do, not an invitation to chop timber it cannot store
                 // either: that was the felling loop. Keep the wood -- it is there
                 // the moment a delivery route opens -- mark the round blocked so
-                // Plan stops choosing trees for the rest of it, and go back to
-                // work (topping up whatever room is left).
+                // Plan stops choosing trees and stumps for the rest of it, and go
+                // back to work (topping up whatever room is left).
                 if (canWait)
                 {
                     DvergrWorkersPlugin.Log.LogInfo("Woodcutter keeps its wood for now: " + Text.Show(Logistics.Reason));
