@@ -559,13 +559,23 @@ namespace DvergrWorkers
                 {
                     continue;
                 }
+                // An entry with no quality field keeps the prefab's quality.
+                int quality;
+                if (parts.Length < 3 || !int.TryParse(parts[2], out quality))
+                {
+                    quality = prefab.GetComponent<ItemDrop>().m_itemData.m_quality;
+                }
                 // Stacks are split at the item's max size; a saved 120 with a max of 50 adds 50,
                 // 50 and 20.
                 int maxStack = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
                 while (stack > 0)
                 {
                     int add = Math.Min(stack, maxStack);
-                    inventory.AddItem(prefab, add);
+                    ItemDrop.ItemData added = inventory.AddItem(prefab, add);
+                    if (added != null)
+                    {
+                        added.m_quality = quality;
+                    }
                     stack -= add;
                 }
             }

@@ -744,10 +744,12 @@ namespace DvergrWorkers.Core
             foreach (string entry in _savedCargo.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] fields = entry.Split('|');
-                // Only the prefab and stack fields are read. Entries with an unknown prefab or an
-                // unparsable stack are skipped.
+                // Entries with an unknown prefab or an unparsable stack are skipped. An entry with
+                // no quality field keeps the prefab's quality.
                 var prefab = fields.Length >= 2 ? ObjectDB.instance.GetItemPrefab(fields[0]) : null;
                 if (prefab == null || !int.TryParse(fields[1], out int stack)) continue;
+                int quality = fields.Length >= 3 && int.TryParse(fields[2], out int saved)
+                    ? saved : prefab.GetComponent<ItemDrop>().m_itemData.m_quality;
 
                 int maxStack = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
                 // Large stacks are split into full-size ones. A saved stack of 120 with a maximum
@@ -755,7 +757,8 @@ namespace DvergrWorkers.Core
                 while (stack > 0)
                 {
                     int give = Math.Min(stack, maxStack);
-                    inventory.AddItem(prefab, give);
+                    var given = inventory.AddItem(prefab, give);
+                    if (given != null) given.m_quality = quality;
                     stack -= give;
                 }
             }

@@ -237,7 +237,7 @@ namespace DvergrWorkers.Tests
         }
 
         [Fact]
-        public void AWorkerReloadedWithSavedCargoCarriesItAgainAndItsGearOnlyOnce()
+        public void AWorkerReloadedWithSavedCargoCarriesItAgainAtItsQualityAndItsGearOnlyOnce()
         {
             (Host host, _) = Woodcutter(("Woodcutter", "TaskInterval", "600"));
             host.Run(1f);
@@ -246,6 +246,7 @@ namespace DvergrWorkers.Tests
             GameObject wood = ObjectDB.instance.GetItemPrefab("Wood");
             int carried = 2 * wood.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize + 7;
             worker.GetComponent<Humanoid>().GetInventory().AddItem(wood, carried);
+            worker.GetComponent<Humanoid>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BladeFrostforged"), 1).m_quality = 3;
             host.Run(1.1f);
 
             // Its zone unloads and loads again.
@@ -257,6 +258,7 @@ namespace DvergrWorkers.Tests
             WorkerBrain again = Worker();
             Assert.NotSame(worker, again);
             Assert.Equal(carried, Carried(again, "Wood"));
+            Assert.Equal(1, again.GetComponent<Humanoid>().GetInventory().CountItems(SharedName("BladeFrostforged"), 3));
             Assert.Equal(1, Carried(again, "DvergerArbalest"));
             Assert.Contains("Woodcutter Dvergr is carrying its saved items again", _log);
         }
