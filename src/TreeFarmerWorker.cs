@@ -141,7 +141,9 @@ namespace DvergrWorkers
                 PlantType type = PlantCatalogue.Of(plant.gameObject);
                 if (type == null || !type.IsTree) continue;
                 total++;
-                families[type.Family]++;
+                // A sapling planted this round is counted from _plantedByFamily below.
+                if (!_plantedSpots.Exists(o => Utils.DistanceXZ(o.Position, plant.transform.position) < 0.1f))
+                    families[type.Family]++;
             }
 
             // Whatever the worker has planted this round. `FindObjectsByType`

@@ -170,7 +170,11 @@ namespace DvergrWorkers.Roles.TreeFarmer
                 }
 
                 total++;
-                counts[type.Family]++;
+                // A sapling planted this round is counted from _plantedByFamily below.
+                if (!_plantedSpots.Exists(spot => Utils.DistanceXZ(spot.Position, plant.transform.position) < 0.1f))
+                {
+                    counts[type.Family]++;
+                }
             }
 
             // Saplings planted this round are added on top of what the scene shows.
