@@ -80,8 +80,8 @@ namespace DvergrWorkers
         }
 
         /// <summary>
-        /// Only item names this round fetched or picked up count as ours, so carried items from
-        /// elsewhere are never deposited.
+        /// Only item names this farmer fetched or picked up, in this round or an earlier one, count
+        /// as ours, so carried items from elsewhere are never deposited.
         /// </summary>
         private bool IsOurs(ItemDrop.ItemData item)
         {

@@ -77,9 +77,9 @@ namespace DvergrWorkers
             // The tool is repaired to full every time it is equipped, so it never breaks during
             // work.
             Tool.m_durability = Tool.GetMaxDurability();
-            // A new equip cancels any restore still in progress and starts a fresh stash.
+            // A new equip cancels any restore still in progress; what it has not put back yet stays
+            // stashed and is restored with the rest.
             _restoreUntil = 0f;
-            _stashed.Clear();
             ItemDrop.ItemData[] slots =
             {
                 _humanoid.m_leftItem,
@@ -100,7 +100,7 @@ namespace DvergrWorkers
                     continue;
                 }
                 diag.Add(slot.m_shared.m_name + "(" + slot.m_shared.m_itemType + ")");
-                if (IsHeldWeapon(_humanoid, slot))
+                if (IsHeldWeapon(_humanoid, slot) && !_stashed.Contains(slot))
                 {
                     _stashed.Add(slot);
                 }
