@@ -559,12 +559,6 @@ namespace DvergrWorkers
                 {
                     continue;
                 }
-                // An entry with no quality field keeps the prefab's quality.
-                int quality;
-                if (parts.Length < 3 || !int.TryParse(parts[2], out quality))
-                {
-                    quality = prefab.GetComponent<ItemDrop>().m_itemData.m_quality;
-                }
                 // Stacks are split at the item's max size; a saved 120 with a max of 50 adds 50,
                 // 50 and 20.
                 int maxStack = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
@@ -572,7 +566,9 @@ namespace DvergrWorkers
                 {
                     int add = Math.Min(stack, maxStack);
                     ItemDrop.ItemData added = inventory.AddItem(prefab, add);
-                    if (added != null)
+                    // The saved quality is given back to each stack.
+                    int quality;
+                    if (added != null && parts.Length >= 3 && int.TryParse(parts[2], out quality))
                     {
                         added.m_quality = quality;
                     }

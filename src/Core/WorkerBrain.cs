@@ -744,12 +744,10 @@ namespace DvergrWorkers.Core
             foreach (string entry in _savedCargo.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] fields = entry.Split('|');
-                // Entries with an unknown prefab or an unparsable stack are skipped. An entry with
-                // no quality field keeps the prefab's quality.
+                // Entries with an unknown prefab or an unparsable stack are skipped; the saved
+                // quality is given back to each stack.
                 var prefab = fields.Length >= 2 ? ObjectDB.instance.GetItemPrefab(fields[0]) : null;
                 if (prefab == null || !int.TryParse(fields[1], out int stack)) continue;
-                int quality = fields.Length >= 3 && int.TryParse(fields[2], out int saved)
-                    ? saved : prefab.GetComponent<ItemDrop>().m_itemData.m_quality;
 
                 int maxStack = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
                 // Large stacks are split into full-size ones. A saved stack of 120 with a maximum
@@ -758,7 +756,8 @@ namespace DvergrWorkers.Core
                 {
                     int give = Math.Min(stack, maxStack);
                     var given = inventory.AddItem(prefab, give);
-                    if (given != null) given.m_quality = quality;
+                    if (given != null && fields.Length >= 3 && int.TryParse(fields[2], out int quality))
+                        given.m_quality = quality;
                     stack -= give;
                 }
             }
