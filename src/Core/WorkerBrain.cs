@@ -191,7 +191,7 @@ namespace DvergrWorkers.Core
         private void ApplyHome()
         {
             if (Nview == null || !Nview.IsValid()) return;
-            Vector3 home = Nview.GetZDO().GetVec3("DW_Home", Vector3.zero);
+            Vector3 home = Nview.GetZDO().GetVec3(WorkerBed.HomeKey, Vector3.zero);
             if (home == Vector3.zero) return;
             Home = home;
             _hasHome = true;
@@ -797,12 +797,12 @@ namespace DvergrWorkers.Core
         /// empty.
         /// </summary>
         internal string BedId => Nview != null && Nview.IsValid()
-            ? Nview.GetZDO().GetString("DW_BedId", "") : "";
+            ? Nview.GetZDO().GetString(WorkerBed.BedIdKey, "") : "";
 
         /// <summary>
         /// A worker with no birth record counts as the youngest.
         /// </summary>
-        private long Born => Nview.GetZDO().GetLong("DW_Born", long.MaxValue);
+        private long Born => Nview.GetZDO().GetLong(WorkerBed.BornKey, long.MaxValue);
 
         private bool IsOlderThan(WorkerBrain other)
         {
@@ -833,7 +833,7 @@ namespace DvergrWorkers.Core
         string _status = "";
 
         public string GetStatus()
-            => Nview != null && Nview.IsValid() ? Nview.GetZDO().GetString("DW_Status", "$dw_status_idle") : "$dw_status_idle";
+            => Nview != null && Nview.IsValid() ? Nview.GetZDO().GetString(WorkerBed.StatusKey, "$dw_status_idle") : "$dw_status_idle";
 
         protected void SetStatus(string status)
         {
@@ -841,7 +841,7 @@ namespace DvergrWorkers.Core
             // always writes.
             if (status == _status) return;
             _status = status;
-            Nview.GetZDO().Set("DW_Status", status);
+            Nview.GetZDO().Set(WorkerBed.StatusKey, status);
         }
 
         #endregion
