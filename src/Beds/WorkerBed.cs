@@ -71,16 +71,16 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
 
         // The area check runs at the bed's own position with zero radius; if it fails, nothing
         // changes and no message is shown.
-        var placedOnPrivateLand = PrivateArea.CheckAccess(transform.position, 0f, true, false);
-        if (!placedOnPrivateLand) { return; }
+        var hasAccess = PrivateArea.CheckAccess(transform.position, 0f, true, false);
+        if (!hasAccess) { return; }
 
         // The RPC carries the flipped flag, and only the ZDO owner writes it, so IsPaused can
         // still read the old value until the owner has handled the call.
-        var resume = !IsPaused;
-        _nview.InvokeRPC(SetPausedRpc, resume);
+        var pause = !IsPaused;
+        _nview.InvokeRPC(SetPausedRpc, pause);
 
         var key = "$dw_msg_back_to_work";
-        if (resume)
+        if (pause)
         {
             var worker = WorkerBrain.FindLoaded(BedId);
             key = worker != null && worker.IsWorking
@@ -88,7 +88,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
                 : "$dw_msg_taking_break";
         }
 
-        ((Character)user).Message(
+        user.Message(
             MessageHud.MessageType.Center,
             Text.Show(Text.Of(key, Role.WorkerName)));
     }
