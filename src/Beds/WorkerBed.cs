@@ -21,13 +21,13 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
 
     private static readonly List<WorkerBed> Instances = [];
     public string RoleName = "";
-    private DvergrWorkers.Core.WorkerRole? _role;
+    private WorkerRole? _role;
 
     /// <summary>
     /// Looked up once and kept; the result is one of the shared WorkerRoles instances, which
     /// HasBedNearby relies on when it compares roles by reference.
     /// </summary>
-    internal DvergrWorkers.Core.WorkerRole Role => _role ??= DvergrWorkers.Core.WorkerRoles.Get(RoleName)!;
+    internal WorkerRole Role => _role ??= WorkerRoles.Get(RoleName)!;
 
     private const float CheckInterval = 3.0f;
     private ZNetView _nview = null!;
@@ -116,7 +116,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
     /// <summary>
     /// Horizontal distance only, so a height difference never counts.
     /// </summary>
-    internal static bool HasBedNearby(DvergrWorkers.Core.WorkerRole role, Vector3 point, float radius)
+    internal static bool HasBedNearby(WorkerRole role, Vector3 point, float radius)
     {
         foreach (var bed in Instances)
         {
