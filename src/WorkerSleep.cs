@@ -97,7 +97,7 @@ namespace DvergrWorkers
         {
             status = "Sleeping";
             var bed = WorkerBed.FindLoaded(bedId);
-            if (bed == null || !bed.TryGetSleepSpot(out var bedPosition, out var axis, out var clearance))
+            if (bed == null || !bed.TryGetSleepSpot(out var bedPosition, out var axis, out var halfLength))
             {
                 // Vector3.zero tells WakeUp not to step the worker off a bed that no longer
                 // exists.

@@ -147,7 +147,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
     // Returns the horizontal distance to that footprint.
     internal float NearestEdge(Vector3 from, out Vector3 edge)
     {
-        if (!TryGetSleepSpot(out var centre, out var axis, out var length))
+        if (!TryGetSleepSpot(out var centre, out var axis, out var halfLength))
         {
             edge = transform.position;
             return Utils.DistanceXZ(from, edge);
@@ -155,16 +155,15 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
 
         // The edge lies this far outside the footprint, so the worker stops beside the bed and not
         // on it.
-        const float build = 0.4f;
+        const float margin = 0.4f;
 
         var across = Vector3.Cross(Vector3.up, axis);
-        var halfWidth = _halfWidth;
 
         // Example: axis along x, half length 1, half width 0.5, from 3 ahead and 0.2 across: along
         // clamps to 1, side stays 0.2, distance is 2, and the edge ends up 1.4 ahead.
         var toHead = Vector3.ProjectOnPlane(from - centre, Vector3.up);
-        var along = Mathf.Clamp(Vector3.Dot(toHead, axis), -length, length);
-        var side = Mathf.Clamp(Vector3.Dot(toHead, across), -halfWidth, halfWidth);
+        var along = Mathf.Clamp(Vector3.Dot(toHead, axis), -halfLength, halfLength);
+        var side = Mathf.Clamp(Vector3.Dot(toHead, across), -_halfWidth, _halfWidth);
         var nearest = centre + axis * along + across * side;
         nearest.y = from.y;
 
@@ -172,7 +171,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
         var distance = offset.magnitude;
         // A position already inside the footprint (within 0.01) gets the nearest point itself,
         // with no push.
-        edge = distance > 0.01f ? nearest + (offset / distance) * build : nearest;
+        edge = distance > 0.01f ? nearest + (offset / distance) * margin : nearest;
         return distance;
     }
 
@@ -234,19 +233,19 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
         }
 
         // The centre of the top face, where the worker lies.
-        var p2 = bounds.center;
-        p2.y = bounds.max.y;
-        centre = transform.TransformPoint(p2);
+        var top = bounds.center;
+        top.y = bounds.max.y;
+        centre = transform.TransformPoint(top);
         // Along the long side, whatever way round the meshes happen to be.
         axis = transform.TransformDirection(
             bounds.size.x > bounds.size.z ? Vector3.right : Vector3.forward);
         axis = Vector3.ProjectOnPlane(axis, Vector3.up).normalized;
         // Local coordinates drop the bed's scale, so it is put back using the x scale alone, for
         // both length and width.
-        var reach = Mathf.Abs(transform.lossyScale.x);
-        halfLength = Mathf.Max(bounds.size.x, bounds.size.z) * 0.5f * reach;
+        var scale = Mathf.Abs(transform.lossyScale.x);
+        halfLength = Mathf.Max(bounds.size.x, bounds.size.z) * 0.5f * scale;
         // NearestEdge reads this; it is set here because TryGetSleepSpot runs before it is used.
-        _halfWidth = Mathf.Min(bounds.size.x, bounds.size.z) * 0.5f * reach;
+        _halfWidth = Mathf.Min(bounds.size.x, bounds.size.z) * 0.5f * scale;
         return true;
     }
 
