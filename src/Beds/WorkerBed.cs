@@ -315,8 +315,8 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
     {
         // Every ZDO is searched, loaded or not, so a worker standing in an unloaded area is not
         // spawned a second time.
-        var instance = ZDOMan.instance;
-        if (instance == null) { _scanSector = -1; return; }
+        var zdoMan = ZDOMan.instance;
+        if (zdoMan == null) { _scanSector = -1; return; }
         // Hashes of every variant's prefab for this role, built once per bed.
         if (_workerHashes == null)
         {
@@ -327,7 +327,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
             }
         }
 
-        var sectors = instance.m_objectsBySector;
+        var sectors = zdoMan.m_objectsBySector;
         var budget = ScanBudgetPerFrame;
         while (_scanSector < sectors.Length && budget > 0)
         {
@@ -345,7 +345,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
         if (_scanSector < sectors.Length) { return; }     // budget spent; carry on next frame
 
         // Portal objects are checked only after every sector is done.
-        foreach (var portal in instance.m_portalObjects.Values)
+        foreach (var portal in zdoMan.m_portalObjects.Values)
         {
             if (ContainsWorker(portal))
             {
@@ -432,7 +432,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
     private Vector3 FindSpawnPoint()
     {
         var mask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "Default_small");
-        const float y = 1.5f;
+        const float standingHeight = 1.5f;
         var basePos = transform.position;
 
         // Eight points 45 degrees apart, 1.5 from the bed, starting from the bed's own right side
@@ -454,7 +454,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
             // worker can stand there.
             if (Physics.CheckCapsule(
                     hit.point + Vector3.up * 0.5f,
-                    hit.point + Vector3.up * (y - 0.1f),
+                    hit.point + Vector3.up * (standingHeight - 0.1f),
                     0.4f, mask))
             {
                 continue;                                                                   // something there already
