@@ -553,7 +553,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
     {
         var text = "";
         // The search reaches 3 beyond the job radius.
-        var radius = WorkerConfig.JobRadius.Value + 3.0f;
+        var radius = WorkerConfig.JobRadius.Value + WorkerBrain.TaskRadiusTolerance;
         foreach (var kind in new[] { ChestKind.Input, ChestKind.Output })
         {
             var use = kind == ChestKind.Input ? ChestUse.Input : ChestUse.Output;

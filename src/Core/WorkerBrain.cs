@@ -482,7 +482,7 @@ namespace DvergrWorkers.Core
         const float EngagedHold = 8f;
 
         // How far beyond the job radius a task target may lie.
-        protected const float TaskRadiusTolerance = 3f;
+        internal const float TaskRadiusTolerance = 3f;
 
         private bool Idle(float dt)
         {
