@@ -29,10 +29,10 @@ namespace DvergrWorkers.Core
         public ConfigEntry<float> Reach { get; private set; }
 
         /// <summary>
-        /// variant indexes WorkerPrefabs.Variants, and its second item is the name's suffix: "DW_"
-        /// + Name + "Dvergr" + suffix.
+        /// variant indexes WorkerPrefabs.Variants, whose Suffix ends the name: "DW_" + Name +
+        /// "Dvergr" + Suffix.
         /// </summary>
-        public string WorkerPrefabFor(int variant) => "DW_" + Name + "Dvergr" + WorkerPrefabs.Variants[variant].Item2;
+        public string WorkerPrefabFor(int variant) => "DW_" + Name + "Dvergr" + WorkerPrefabs.Variants[variant].Suffix;
 
         public string BedPrefab => "DW_" + Name + "Bed";
         /// <summary>

@@ -20,7 +20,7 @@ namespace DvergrWorkers.Prefabs
         /// <summary>
         /// Vanilla Dvergr prefabs the workers are cloned from, each with its variant name.
         /// </summary>
-        public static readonly (string Prefab, string Reagent)[] Variants =
+        public static readonly (string Prefab, string Suffix)[] Variants =
         {
             ("Dverger", ""),
             ("DvergerMage", "Mage"),
