@@ -130,9 +130,7 @@ namespace DvergrWorkers.Prefabs
             }
 
             worker.GetComponent<Character>().m_name = role.WorkerName;
-            MonsterAI vanilla = worker.GetComponent<MonsterAI>();
-
-            BaseAI pathing = vanilla;
+            BaseAI pathing = worker.GetComponent<MonsterAI>();
             // Workers use water-avoiding humanoid pathing.
             pathing.m_pathAgentType = Pathfinding.AgentType.HumanoidAvoidWater;
             pathing.m_avoidWater = true;
