@@ -38,8 +38,8 @@ internal abstract class AreaSurvey<TSpot>
 
     protected float Radius { get; private set; }
 
-    /// <summary>The most spots kept.</summary>
-    protected float Limit { get; private set; }
+    /// <summary>The farthest from <see cref="Home"/>, measured horizontally, that a spot is kept.</summary>
+    protected float MaxDistance { get; private set; }
 
     public bool Ready
     {
@@ -52,7 +52,7 @@ internal abstract class AreaSurvey<TSpot>
     }
 
     /// <param name="setting">Whatever else the area depends on, so that changing it also starts a new scan.</param>
-    public void RefreshIfStale(Vector3 home, float radius, float limit, float setting = 0f)
+    public void RefreshIfStale(Vector3 home, float radius, float maxDistance, float setting = 0f)
     {
         // A running scan is never restarted; new arguments only count once it has completed.
         if (_index >= 0)
@@ -71,7 +71,7 @@ internal abstract class AreaSurvey<TSpot>
         _index = 0;
         Home = home;
         Radius = radius;
-        Limit = limit;
+        MaxDistance = maxDistance;
         _setting = setting;
         // Points per side, both edges included: radius 10 with a step of 2 gives 11, so 121 points
         // from home-10 to home+10 on x and z.

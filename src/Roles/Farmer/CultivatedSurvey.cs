@@ -30,7 +30,7 @@ namespace DvergrWorkers.Roles.Farmer
         {
             // A cell whose own corner is beyond the limit or not cultivated is skipped, even if
             // other fine samples inside it would qualify.
-            if (Utils.DistanceXZ(gridPoint, Home) > Limit || !IsCultivated(gridPoint)) return;
+            if (Utils.DistanceXZ(gridPoint, Home) > MaxDistance || !IsCultivated(gridPoint)) return;
 
             foreach (Vector2 off in FineOffsets)
             {

@@ -36,11 +36,11 @@ namespace DvergrWorkers.Roles.TreeFarmer
         // ground may have.
         private const float MinRoom = 0.8f;
         private float _clearance;
-        public void Refresh(Vector3 home, float radius, float limit, float clearance)
+        public void Refresh(Vector3 home, float radius, float maxDistance, float clearance)
         {
             // Set before RefreshIfStale because Survey reads it during the refresh.
             _clearance = clearance;
-            RefreshIfStale(home, radius, limit, clearance);
+            RefreshIfStale(home, radius, maxDistance, clearance);
         }
 
         // Picks a jittered point in the cell and keeps it when the ground there
@@ -54,8 +54,8 @@ namespace DvergrWorkers.Roles.TreeFarmer
                 gridPoint.x + UnityEngine.Random.Range(-0.6f, 0.6f),
                 0f,
                 gridPoint.z + UnityEngine.Random.Range(-0.6f, 0.6f));
-            // Limit is measured horizontally from Home.
-            if (Utils.DistanceXZ(p, Home) > Limit) return;
+            // MaxDistance is measured horizontally from Home.
+            if (Utils.DistanceXZ(p, Home) > MaxDistance) return;
 
             p.y = ZoneSystem.instance.GetGroundHeight(p);
             var heightmap = Heightmap.FindHeightmap(p);
