@@ -110,9 +110,9 @@ internal sealed class WorkerEquipment
 			}
 		}
 		DvergrWorkersPlugin.Log.LogInfo("Equipped slots: " + string.Join(", ", worn));
-		foreach (ItemDrop.ItemData item2 in _stashed)
+		foreach (ItemDrop.ItemData item in _stashed)
 		{
-			_humanoid.UnequipItem(item2, false);
+			_humanoid.UnequipItem(item, false);
 		}
 		bool ok = _humanoid.EquipItem(Tool, false);
 		_holding = true;

@@ -242,10 +242,10 @@ namespace DvergrWorkers.Logistics
             else if (BeginDeposit(chests))
                 return true;
 
-            string reach = kind == ChestKind.Input ? "$dw_reason_no_way_input" : "$dw_reason_no_way_output";
+            string noWayReason = kind == ChestKind.Input ? "$dw_reason_no_way_input" : "$dw_reason_no_way_output";
             // The unreachable reason is only given when at least one candidate had something to
             // move but no path.
-            Reason = _roomButNoWay ? reach : noneReason;
+            Reason = _roomButNoWay ? noWayReason : noneReason;
             return false;
         }
 
@@ -336,24 +336,24 @@ namespace DvergrWorkers.Logistics
         /// <summary>Carried kinds the filter accepts that the chest already holds.</summary>
         private HashSet<string> SharedWithCarried(WorkerChest chest)
         {
-            var applying = new HashSet<string>();
+            var carried = new HashSet<string>();
             foreach (ItemDrop.ItemData item in Carried.GetAllItems())
-                if (_filter(item)) applying.Add(item.m_shared.m_name);
+                if (_filter(item)) carried.Add(item.m_shared.m_name);
 
-            var walking = new HashSet<string>();
+            var shared = new HashSet<string>();
             foreach (ItemDrop.ItemData item in chest.Container.GetInventory().GetAllItems())
-                if (applying.Contains(item.m_shared.m_name)) walking.Add(item.m_shared.m_name);
+                if (carried.Contains(item.m_shared.m_name)) shared.Add(item.m_shared.m_name);
 
-            return walking;
+            return shared;
         }
 
         private bool HasSomethingToMove(WorkerChest chest, Inventory carried, HashSet<string> onlyNames)
         {
-            Inventory full = chest.Container.GetInventory();
+            Inventory chestInventory = chest.Container.GetInventory();
 
             // Fetch moves chest -> worker; deposit moves carried -> chest.
-            Inventory source = _fetching ? full : carried;
-            Inventory destination = _fetching ? Carried : full;
+            Inventory source = _fetching ? chestInventory : carried;
+            Inventory destination = _fetching ? Carried : chestInventory;
 
             foreach (ItemDrop.ItemData item in source.GetAllItems())
             {
@@ -375,9 +375,9 @@ namespace DvergrWorkers.Logistics
             // Take ownership of the chest so the change is the one that gets saved.
             _chest.GetComponent<ZNetView>().ClaimOwnership();
 
-            Inventory full = _chest.Container.GetInventory();
-            Inventory source = _fetching ? full : Carried;
-            Inventory destination = _fetching ? Carried : full;
+            Inventory chestInventory = _chest.Container.GetInventory();
+            Inventory source = _fetching ? chestInventory : Carried;
+            Inventory destination = _fetching ? Carried : chestInventory;
             // Fetches ignore the name set and rely on the filter and _limit.
             HashSet<string> onlyNames = _fetching ? null : _onlyNames;
             int moved = 0;
