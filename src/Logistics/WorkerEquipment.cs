@@ -96,8 +96,7 @@ internal sealed class WorkerEquipment
 			_humanoid.m_leftItem, _humanoid.m_rightItem, _humanoid.m_chestItem, _humanoid.m_legItem, _humanoid.m_helmetItem, _humanoid.m_shoulderItem, _humanoid.m_utilityItem, _humanoid.m_trinketItem, _humanoid.m_ammoItem
 		};
 		List<string> worn = new List<string>();
-		ItemDrop.ItemData[] array = slots;
-		foreach (ItemDrop.ItemData item in array)
+		foreach (ItemDrop.ItemData item in slots)
 		{
 			if (item != null)
 			{

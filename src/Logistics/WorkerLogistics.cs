@@ -310,9 +310,8 @@ namespace DvergrWorkers.Logistics
 
         private bool TryGoTo(WorkerChest chest, HashSet<string> onlyNames)
         {
-            WorkerChest target = chest;
             if (!_navigator.Begin(chest.name,
-                    p => WorkerNavigator.ClosestPointOnColliders(target.gameObject, p),
+                    p => WorkerNavigator.ClosestPointOnColliders(chest.gameObject, p),
                     false, 0f))
             {
                 // The chest had something to move, so the failure is recorded as no path rather
