@@ -151,7 +151,7 @@ internal sealed class WorkerNavigator
         if (rememberFailure && (UnreachableSpots.IsKnown(bodyStart) || UnreachableSpots.IsPending(bodyStart))) return false;
 
         // The search reads the destination through these fields, so they are put back when it fails.
-        var oldFunc = _closestPoint;
+        var oldClosestPoint = _closestPoint;
         float oldReach = _reach;
         _closestPoint = closestPoint;
         _reach = reach > 0f ? reach : _role.Reach.Value;
@@ -159,7 +159,7 @@ internal sealed class WorkerNavigator
         // The search is non-strict, so a nearest miss closer than the body also counts as success.
         if (!FindStandPoint(out Vector3 stand, false))
         {
-            _closestPoint = oldFunc;
+            _closestPoint = oldClosestPoint;
             _reach = oldReach;
             if (rememberFailure) UnreachableSpots.Suspect(bodyStart);
             return false;
@@ -425,8 +425,8 @@ internal sealed class WorkerNavigator
         => Floating.GetLiquidLevel(point, 1f, LiquidType.All) > point.y;
 
     /// <summary>True when the ground below the given point is underwater.</summary>
-    private bool IsWaterAhead(Vector3 flat)
-        => Physics.Raycast(flat + Vector3.up * 2f, Vector3.down, out var ground, 6f, _groundMask)
+    private bool IsWaterAhead(Vector3 point)
+        => Physics.Raycast(point + Vector3.up * 2f, Vector3.down, out var ground, 6f, _groundMask)
             && IsUnderwater(ground.point);
 
     /// <summary>Walks outwards in rings until the ground is above the water, for a body standing in it.</summary>
@@ -458,7 +458,7 @@ internal sealed class WorkerNavigator
     /// </summary>
     public bool CanReach(System.Func<Vector3, Vector3> closestPoint)
     {
-        var oldFunc = _closestPoint;
+        var oldClosestPoint = _closestPoint;
         float oldReach = _reach;
         _closestPoint = closestPoint;
         _reach = _role.Reach.Value;
@@ -467,7 +467,7 @@ internal sealed class WorkerNavigator
         try { return FindStandPoint(out _, true); }
         finally
         {
-            _closestPoint = oldFunc;
+            _closestPoint = oldClosestPoint;
             _reach = oldReach;
         }
     }

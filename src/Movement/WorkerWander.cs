@@ -217,9 +217,9 @@ internal sealed class WorkerWander
 			{
 				continue;
 			}
-			float temptation = NearestPlayerDistance(spot);
-			float crowding = _nearestOther(spot);
-			if (temptation < PlayerKeepOut || crowding < WorkerSpace)
+			float playerDistance = NearestPlayerDistance(spot);
+			float workerDistance = _nearestOther(spot);
+			if (playerDistance < PlayerKeepOut || workerDistance < WorkerSpace)
 			{
 				continue;
 			}
@@ -231,7 +231,7 @@ internal sealed class WorkerWander
 			// from other workers up to 1 (capped at 8 m), plus up to 0.3 jitter. For example, half
 			// the radius out, a player 5 m away and no worker within 8 m gives 1 + 0.5 + 1 = 2.5
 			// before jitter.
-			float score = 2f * (1f - dist / radius) + Mathf.Min(temptation, 10f) / 10f + Mathf.Min(crowding, 8f) / 8f + UnityEngine.Random.Range(0f, 0.3f);
+			float score = 2f * (1f - dist / radius) + Mathf.Min(playerDistance, 10f) / 10f + Mathf.Min(workerDistance, 8f) / 8f + UnityEngine.Random.Range(0f, 0.3f);
 			_picks.Add((score, spot, travel));
 		}
 		// The sort is descending, so the best score is path-checked first and at most
@@ -287,8 +287,8 @@ internal sealed class WorkerWander
 				continue;
 			}
 			Vector3 spot = ground.point;
-			float temptation = NearestPlayerDistance(spot);
-			if (temptation <= target || Mathf.Abs(spot.y - home.y) > MaxHeightDifference)
+			float playerDistance = NearestPlayerDistance(spot);
+			if (playerDistance <= target || Mathf.Abs(spot.y - home.y) > MaxHeightDifference)
 			{
 				continue;
 			}
@@ -306,7 +306,7 @@ internal sealed class WorkerWander
 			{
 				continue;
 			}
-			target = temptation;
+			target = playerDistance;
 			best = spot;
 		}
 		return target > nearest + ClearanceDistance;
