@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using BepInEx.Logging;
 using DvergrWorkers.Core;
 using UnityEngine;
 
