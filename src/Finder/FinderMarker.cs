@@ -126,11 +126,11 @@ namespace DvergrWorkers.Finder
             _label.SetParent(_root.transform, false);
             _label.sizeDelta = new Vector2(260f, 60f);
             _text = labelObject.AddComponent<TextMeshProUGUI>();
-            TextMeshProUGUI font = hud.m_hoverName;
-            if (font != null)
+            TextMeshProUGUI hoverName = hud.m_hoverName;
+            if (hoverName != null)
             {
-                _text.font = font.font;
-                _text.fontSharedMaterial = font.fontSharedMaterial;
+                _text.font = hoverName.font;
+                _text.fontSharedMaterial = hoverName.fontSharedMaterial;
             }
             labelObject.SetActive(true);
             _text.fontSize = 18f;
