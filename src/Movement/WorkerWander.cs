@@ -150,7 +150,7 @@ internal sealed class WorkerWander
 		// destination; the pause that follows lasts 1 to 2.5 s.
 		if (Player.GetClosestPlayer(_transform.position, PlayerBlockingWalk) != null || NearestPlayerDistance(_destination) < ClearanceDistance)
 		{
-			StartPause(UnityEngine.Random.Range(1f, WorkerSpace));
+			StartPause(UnityEngine.Random.Range(1f, 2.5f));
 			return;
 		}
 		NavResult result = _navigator.Step(dt);
@@ -320,7 +320,7 @@ internal sealed class WorkerWander
 		{
 			return false;
 		}
-		Vector3 chest = spot + Vector3.up * ArriveTolerance;
+		Vector3 chest = spot + Vector3.up * 0.8f;
 		int blocked = 0;
 		for (int i = 0; i < ClearanceRays; i++)
 		{
