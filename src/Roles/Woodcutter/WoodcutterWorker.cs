@@ -9,7 +9,7 @@ using UnityEngine;
 namespace DvergrWorkers.Roles.Woodcutter
 {
     // Fells trees, trims leftover stumps and gathers logs and loose branch
-    // drops for delivery (GitHub issue #18).
+    // drops for delivery.
     //
     // The worker picks visible targets inside its Job Area, walks up to them,
     // has its character face the target, performs a bounded windup, deals one
@@ -55,7 +55,7 @@ namespace DvergrWorkers.Roles.Woodcutter
             "$item_yggdrasilwood", "$item_resin", "$item_feathers",
         };
 
-        // Tree seeds are wood too (issues #18/#19): the Woodcutter collects and
+        // Tree seeds are wood too: the Woodcutter collects and
         // delivers them between its felling loops. The set is taken from the
         // plant catalogue.
         private static HashSet<string> _treeSeeds;
