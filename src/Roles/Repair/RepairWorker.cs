@@ -160,13 +160,13 @@ namespace DvergrWorkers.Roles.Repair
         /// </summary>
         private bool PickNext()
         {
-            int skipped = 0;
+            int tried = 0;
 
             while (_queue.Count > 0)
             {
                 // Hand back after a few candidates so one frame does not try them all;
                 // the next frame carries on from here.
-                if (skipped >= MaxPicksPerFrame) return true;
+                if (tried >= MaxPicksPerFrame) return true;
 
                 // Closest first.
                 int bestIndex = -1;
@@ -193,7 +193,7 @@ namespace DvergrWorkers.Roles.Repair
                 // ones are dropped at no cost. When the limit returns true with _current still
                 // null, Walk's NeedsRepair(null) check gives up the frame and picking resumes on
                 // the next one.
-                skipped++;
+                tried++;
 
                 bool spot = Navigator.Begin(candidate.name,
                     from => Movement.WorkerNavigator.ClosestPointOnColliders(candidate.gameObject, from));
