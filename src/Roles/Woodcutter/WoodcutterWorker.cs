@@ -277,11 +277,11 @@ namespace DvergrWorkers.Roles.Woodcutter
 
             // When the round's tree quota was met, more trees may still be
             // standing: look again shortly.
-            var standIsSet = _treesChopped >= WorkerConfig.TreesPerRound.Value;
+            var quotaMet = _treesChopped >= WorkerConfig.TreesPerRound.Value;
             // The quota is read before EndRound so the restart decision uses this round's count.
             EndRound(finished: true);
 
-            if (standIsSet) StartNextRoundWithin(MoreTreesDelay);
+            if (quotaMet) StartNextRoundWithin(MoreTreesDelay);
 
             return false;
         }
