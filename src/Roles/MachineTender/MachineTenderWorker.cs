@@ -770,8 +770,7 @@ namespace DvergrWorkers.Roles.MachineTender
             // near-zero vector gives nothing to face.
             if (toMachine.sqrMagnitude <= 0.01f) return;
 
-            Vector3 dir = toMachine.normalized;
-            Character.SetLookDir(dir);
+            Character.SetLookDir(toMachine.normalized);
             Ai.LookTowards(toMachine);
         }
 
