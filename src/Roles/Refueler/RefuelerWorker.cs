@@ -288,9 +288,7 @@ namespace DvergrWorkers.Roles.Refueler
         /// <summary>Fuel lying on the ground next to this fire.</summary>
         private static int GroundAt(Component fire, string sharedName)
         {
-            GameObject near = View(fire).gameObject;
-
-            return GroundItems.CountNear(near, sharedName);
+            return GroundItems.CountNear(View(fire).gameObject, sharedName);
         }
 
         private int SupplyAt(Component fire, string sharedName) =>
