@@ -958,7 +958,7 @@ namespace DvergrWorkers.Roles.TreeFarmer
             // The biome and obstacles are checked again at planting time, because the ground may
             // have changed since the spot was picked.
             if (item != null && PlantCatalogue.BiomeAllows(type, at)
-                             && !Physics.CheckSphere(at + Vector3.up * 0.2f, room + GatherInterval, obstacles))
+                             && !Physics.CheckSphere(at + Vector3.up * 0.2f, room + 0.3f, obstacles))
             {
                 Logistics.Carried.RemoveItem(item, type.Amount);
 
