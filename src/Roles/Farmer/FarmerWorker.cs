@@ -878,12 +878,11 @@ namespace DvergrWorkers.Roles.Farmer
                 }
             }
 
-            int piecesMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid");
             Heightmap heightmap;
             // The spot is checked again, because something may have been built or planted there
             // since FindSpots chose it.
             if (seed != null && IsCultivatedSpot(spot, out heightmap) && PlantCatalogue.BiomeAllows(type, spot) &&
-                !Physics.CheckSphere(spot + Vector3.up * 0.15f, type.Plant.m_growRadius + 0.2f, piecesMask))
+                !Physics.CheckSphere(spot + Vector3.up * 0.15f, type.Plant.m_growRadius + 0.2f, SpaceMask))
             {
                 Logistics.Carried.RemoveItem(seed, type.Amount);
                 Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
