@@ -315,7 +315,7 @@ namespace DvergrWorkers.Roles.Farmer
                     biomeRejected++;
                     continue;
                 }
-                if (!taken.Crowds(spot.Position, radius, 0.4f)) spots.Add(spot.Position);
+                if (!taken.Crowds(spot.Position, radius, PlantCatalogue.SpacingMargin)) spots.Add(spot.Position);
             }
 
             // Logged once a round when the biome rules out every spot.
@@ -340,7 +340,7 @@ namespace DvergrWorkers.Roles.Farmer
                 {
                     // Spots picked in one call keep apart in XZ by grow radius + 0.4. For example,
                     // a grow radius of 0.5 means picked spots are at least 0.9 m apart.
-                    if (Utils.DistanceXZ(p, spot) < type.Plant.m_growRadius + 0.4f)
+                    if (Utils.DistanceXZ(p, spot) < type.Plant.m_growRadius + PlantCatalogue.SpacingMargin)
                     {
                         crowded = true;
                         break;
