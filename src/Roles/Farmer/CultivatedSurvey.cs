@@ -21,7 +21,7 @@ namespace DvergrWorkers.Roles.Farmer
         // Four samples per cell, half a metre apart.
         static readonly Vector2[] FineOffsets =
         {
-            Vector2.zero, new Vector2(0.5f, 0f), new Vector2(0f, 0.5f), new Vector2(0.5f, 0.5f),
+            Vector2.zero, new Vector2(FineStep, 0f), new Vector2(0f, FineStep), new Vector2(FineStep, FineStep),
         };
 
         const float FineStep = 0.5f;
