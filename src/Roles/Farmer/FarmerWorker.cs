@@ -483,7 +483,7 @@ namespace DvergrWorkers.Roles.Farmer
 
             // Returns false until the survey of tilled soil is ready, checking again after 1 s.
             _survey.RefreshIfStale(Home, WorkerConfig.JobRadius.Value,
-                WorkerConfig.JobRadius.Value + 3f, 0f);
+                WorkerConfig.JobRadius.Value + TaskRadiusTolerance, 0f);
             if (!_survey.Ready)
             {
                 IdleNote = "$dw_status_looking_over_fields";

@@ -511,7 +511,7 @@ namespace DvergrWorkers.Roles.TreeFarmer
             }
 
             _survey.Refresh(Home, WorkerConfig.JobRadius.Value,
-                WorkerConfig.JobRadius.Value + 3f, WorkerConfig.TreeBuildingClearance.Value);
+                WorkerConfig.JobRadius.Value + TaskRadiusTolerance, WorkerConfig.TreeBuildingClearance.Value);
             // The survey keeps going in BackgroundWork, so a retry one second later may find it
             // ready.
             if (!_survey.Ready)
