@@ -246,7 +246,7 @@ namespace DvergrWorkers.Roles.Collector
             var station = _station; // capture-by-value: the delegate must not chase the field
             var target = ViewOf(station).gameObject;
             if (!Navigator.Begin(Utils.GetPrefabName(target),
-                new System.Func<Vector3, Vector3>(from => WorkerNavigator.ClosestPointOnColliders(target, from))))
+                from => WorkerNavigator.ClosestPointOnColliders(target, from)))
             {
                 DvergrWorkersPlugin.Log.LogInfo(
                     $"No reachable spot next to {Utils.GetPrefabName(target)}, skipping");
