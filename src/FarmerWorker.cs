@@ -668,10 +668,10 @@ namespace DvergrWorkers
             }
             switch (Navigator.Step(dt))
             {
-                case NavResult.Running:
+                case NavResult.Moving:
                     return true;
-                case NavResult.Arrived:
-                case NavResult.IdleSlowly:
+                case NavResult.InReach:
+                case NavResult.CloseEnough:
                     // Harvest needs only a short pause after arrival; planting waits the full
                     // plant time.
                     _timer = _nextAfterWalk == Phase.Harvest ? 0.2f : PlantTime;

@@ -368,8 +368,8 @@ namespace DvergrWorkers
 
             switch (Navigator.Step(dt))
             {
-                case NavResult.Arrived:
-                case NavResult.Near:
+                case NavResult.InReach:
+                case NavResult.CloseEnough:
                     // Takes ownership of the fire's network object before any fuel is added.
                     _fire.m_nview.ClaimOwnership();
                     _phase = Phase.Work;

@@ -142,7 +142,7 @@ namespace DvergrWorkers
             }
 
             NavResult result = Navigator.Step(dt);
-            if (result == NavResult.Arrived || result == NavResult.Near)
+            if (result == NavResult.InReach || result == NavResult.CloseEnough)
             {
                 _phase = Phase.Windup;
                 _phaseTimer = WindupTime;

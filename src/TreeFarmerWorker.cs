@@ -558,10 +558,10 @@ namespace DvergrWorkers
             switch (Navigator.Step(dt))
             {
                 case NavResult.Moving: return true;
-                case NavResult.Arrived:
+                case NavResult.InReach:
                 // A blocked walk still plants from where the worker stopped. The room check in
                 // PlantNow decides if the spot is usable.
-                case NavResult.Blocked:
+                case NavResult.CloseEnough:
                     _timer = PlantTime;
                     _phase = Phase.Plant;
                     return true;

@@ -340,9 +340,9 @@ public class WoodcutterWorker : WorkerBrain
         }
 
         var result = Navigator.Step(dt);
-        // Stuck is treated like arrival. The worker swings or picks up from wherever it stopped,
+        // CloseEnough is treated like arrival. The worker swings or picks up from wherever it stopped,
         // and a failed swing or pickup is handled by the later phases.
-        if (result is NavResult.Arrived or NavResult.Stuck)
+        if (result is NavResult.InReach or NavResult.CloseEnough)
         {
             if (_kind == TargetKind.Drop)
             {
