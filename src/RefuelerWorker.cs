@@ -345,7 +345,7 @@ namespace DvergrWorkers
             if (!Navigator.Begin(
                     PrefabOf(fire),
                     from => WorkerNavigator.ClosestPointOnColliders(fire.m_nview.gameObject, from),
-                    checkLineOfSight: true))
+                    rememberFailure: true))
             {
                 DvergrWorkersPlugin.Log.LogInfo($"No reachable spot next to {PrefabOf(fire)}, skipping");
                 _unreachable.Add(fire);

@@ -197,7 +197,7 @@ namespace DvergrWorkers
                             candidate.name,
                             from => WorkerNavigator.ClosestPointOnColliders(
                                 candidate.gameObject, from),
-                            checkLineOfSight: true))
+                            rememberFailure: true))
                     {
                         _current = candidate;
                         // The count adds 1 because the chosen piece has already been removed from

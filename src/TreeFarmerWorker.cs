@@ -539,7 +539,7 @@ namespace DvergrWorkers
         /// </summary>
         private bool BeginWalk(Vector3 spot)
         {
-            if (!Navigator.Begin("planting spot", (Vector3 from) => spot, allowBridge: true))
+            if (!Navigator.Begin("planting spot", (Vector3 from) => spot, rememberFailure: true))
             {
                 DvergrWorkersPlugin.Log.LogInfo("No reachable spot next to a planting spot, skipping");
                 // Removes the first spot, the one passed in, so Plan goes on to the next one.

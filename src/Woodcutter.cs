@@ -206,9 +206,8 @@ public class WoodcutterWorker : WorkerBrain
 
         if (ChooseTarget(out var target, out var kind))
         {
-            // Water is ignored for the path. Trunk bases and collider points can sit at or near
-            // water.
-            if (Navigator.Begin(target.name, from => ReachPoint(target, kind, from), ignoreWater: true))
+            // A failed walk is remembered, so later attempts at the same spot are skipped.
+            if (Navigator.Begin(target.name, from => ReachPoint(target, kind, from), rememberFailure: true))
             {
                 _target = target;
                 _kind = kind;
