@@ -340,7 +340,7 @@ namespace DvergrWorkers
         /// </summary>
         private PlantType ChooseType(string family)
         {
-            PlantType sapling = null;
+            PlantType seedType = null;
             PlantType raw = null;
             foreach (PlantType type in PlantCatalogue.Crops)
             {
@@ -354,24 +354,24 @@ namespace DvergrWorkers
                 }
                 else
                 {
-                    sapling = type;
+                    seedType = type;
                 }
             }
-            int saplings = sapling != null ? Supply(sapling.RequiredShared) : 0;
-            int raws = raw != null ? Supply(raw.RequiredShared) : 0;
-            // Saplings are used first while supply is above the reserve; raw crops come next, and
+            int seedSupply = seedType != null ? Supply(seedType.RequiredShared) : 0;
+            int rawSupply = raw != null ? Supply(raw.RequiredShared) : 0;
+            // Seeds are used first while supply is above the reserve; raw crops come next, and
             // the reserve is dipped into only as a last resort.
-            if (sapling != null && saplings > WorkerConfig.SeedReserve.Value)
+            if (seedType != null && seedSupply > WorkerConfig.SeedReserve.Value)
             {
-                return sapling;
+                return seedType;
             }
-            if (raw != null && raws >= raw.Amount)
+            if (raw != null && rawSupply >= raw.Amount)
             {
                 return raw;
             }
-            if (sapling != null && saplings >= sapling.Amount)
+            if (seedType != null && seedSupply >= seedType.Amount)
             {
-                return sapling;
+                return seedType;
             }
             return null;
         }
