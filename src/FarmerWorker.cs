@@ -267,7 +267,7 @@ namespace DvergrWorkers
                         {
                             // Two plants need the larger of their grow radii plus 0.4 between
                             // them; with radii 0.5 and 0.3 that is 0.9.
-                            blocked |= Utils.DistanceXZ(other.Position, spot) < Mathf.Max(type.Plant.m_growRadius, other.Radius) + 0.4f;
+                            blocked |= Utils.DistanceXZ(other.Position, spot) < Mathf.Max(type.Plant.m_growRadius, other.Radius) + PlantCatalogue.SpacingMargin;
                         }
                         if (!blocked)
                         {
@@ -297,7 +297,7 @@ namespace DvergrWorkers
                 {
                     // Spots picked in this pass must also keep the grow spacing from each other,
                     // since the four offsets sit only 0.5 apart.
-                    bunched |= Utils.DistanceXZ(taken, spot) < type.Plant.m_growRadius + 0.4f;
+                    bunched |= Utils.DistanceXZ(taken, spot) < type.Plant.m_growRadius + PlantCatalogue.SpacingMargin;
                 }
                 if (bunched || UnreachableSpots.IsKnown(spot))
                 {
