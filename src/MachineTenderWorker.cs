@@ -851,12 +851,12 @@ namespace DvergrWorkers
 
         private void FaceMachine()
         {
-            Vector3 at = _machine.transform.position - transform.position;
-            at.y = 0f;
-            if (at.sqrMagnitude > 0.01f)
+            Vector3 toMachine = _machine.transform.position - transform.position;
+            toMachine.y = 0f;
+            if (toMachine.sqrMagnitude > 0.01f)
             {
-                Character.SetLookDir(at.normalized);
-                Ai.LookTowards(at);
+                Character.SetLookDir(toMachine.normalized);
+                Ai.LookTowards(toMachine);
             }
         }
 

@@ -216,17 +216,17 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
     private bool WorkerZdoExists(string bedId)
     {
         // Any variant's ZDO may carry this pair's id.
-        var iteration = new List<ZDO>();
+        var zdos = new List<ZDO>();
         int index = 0;
         for (int i = 0; i < WorkerPrefabs.Variants.Length; i++)
         {
             // The index restarts for each prefab, while the list accumulates the ZDOs of all
             // variants.
             index = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Role.WorkerPrefabFor(i), iteration, ref index)) { }
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Role.WorkerPrefabFor(i), zdos, ref index)) { }
         }
 
-        foreach (var zdo in iteration)
+        foreach (var zdo in zdos)
             if (zdo.GetString(BedIdKey) == bedId) return true;
 
         return false;

@@ -55,9 +55,9 @@ namespace DvergrWorkers
             Container container = prefab.GetComponent<Container>();
             container.m_name = displayName;
 
-            var brain = prefab.AddComponent<WorkerChest>();
+            var chest = prefab.AddComponent<WorkerChest>();
             // The kind is stored as its name string on the component.
-            brain.KindName = kind.ToString();
+            chest.KindName = kind.ToString();
 
             Tint(prefab, tint);
 
@@ -142,8 +142,8 @@ namespace DvergrWorkers
             if (bed != null)
                 Object.DestroyImmediate(bed);
 
-            var brain = prefab.AddComponent<WorkerBed>();
-            brain.RoleName = role.Name;
+            var workerBed = prefab.AddComponent<WorkerBed>();
+            workerBed.RoleName = role.Name;
 
             PieceConfig config = new PieceConfig
             {
