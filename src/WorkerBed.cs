@@ -331,7 +331,7 @@ public class WorkerBed : MonoBehaviour, Hoverable, Interactable
     {
         string lines = "";
         // The 3 m margin counts chests at the edge of the job area.
-        float radius = WorkerConfig.JobRadius.Value + 3f;
+        float radius = WorkerConfig.JobRadius.Value + WorkerBrain.TaskRadiusTolerance;
         foreach (var kind in new[] { ChestKind.Input, ChestKind.Output })
         {
             var use = kind == ChestKind.Input ? ChestUse.Input : ChestUse.Output;

@@ -24,7 +24,7 @@ namespace DvergrWorkers
         /// Slack added to the job radius when tasks and chests are matched to the home area, so
         /// targets just outside the ring still count.
         /// </summary>
-        protected const float TaskRadiusTolerance = 3f;
+        internal const float TaskRadiusTolerance = 3f;
 
         private float _nextRound;
         private float _retrySoon;
