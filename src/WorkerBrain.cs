@@ -186,7 +186,7 @@ namespace DvergrWorkers
             {
                 return;
             }
-            Vector3 home = Nview.GetZDO().GetVec3("DW_Home", Vector3.zero);
+            Vector3 home = Nview.GetZDO().GetVec3(WorkerBed.HomeKey, Vector3.zero);
             // Zero means no home was ever stored; the worker keeps no home and Tick retries each
             // frame.
             if (home == Vector3.zero)
@@ -616,7 +616,7 @@ namespace DvergrWorkers
         {
             get
             {
-                return Nview != null && Nview.IsValid() ? Nview.GetZDO().GetString("DW_BedId", "") : "";
+                return Nview != null && Nview.IsValid() ? Nview.GetZDO().GetString(WorkerBed.BedIdKey, "") : "";
             }
         }
 
@@ -625,7 +625,7 @@ namespace DvergrWorkers
             get
             {
                 // Workers with no birth time sort as youngest.
-                return Nview.GetZDO().GetLong("DW_Born", long.MaxValue);
+                return Nview.GetZDO().GetLong(WorkerBed.BornKey, long.MaxValue);
             }
         }
 
@@ -663,7 +663,7 @@ namespace DvergrWorkers
 
         public string GetStatus()
         {
-            return Nview != null && Nview.IsValid() ? Nview.GetZDO().GetString("DW_Status", "Idle") : "Idle";
+            return Nview != null && Nview.IsValid() ? Nview.GetZDO().GetString(WorkerBed.StatusKey, "Idle") : "Idle";
         }
 
         protected void SetStatus(string status)
@@ -674,7 +674,7 @@ namespace DvergrWorkers
                 return;
             }
             _status = status;
-            Nview.GetZDO().Set("DW_Status", status);
+            Nview.GetZDO().Set(WorkerBed.StatusKey, status);
         }
     }
 }
