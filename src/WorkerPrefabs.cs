@@ -101,7 +101,7 @@ namespace DvergrWorkers
 
         private static void RegisterWorker(WorkerRole role, int variant)
         {
-            string baseName = Variants[variant].Item1;
+            string baseName = Variants[variant].Prefab;
 
             string cloneKey = role.WorkerPrefabFor(variant);
             // A missing vanilla body skips only this variant; the other variants and the bed still
@@ -168,7 +168,7 @@ namespace DvergrWorkers
         /// <summary>
         /// Worker variants by body: the vanilla prefab each one is cloned from, and its label.
         /// </summary>
-        public static readonly (string, string)[] Variants =
+        public static readonly (string Prefab, string Suffix)[] Variants =
         {
             ("Dverger", ""),
             ("DvergerMage", "Mage"),

@@ -38,7 +38,7 @@ namespace DvergrWorkers
         /// </summary>
         public string WorkerPrefabFor(int variant)
         {
-            return "DW_" + Name + "Dvergr" + WorkerPrefabs.Variants[variant].Item2;
+            return "DW_" + Name + "Dvergr" + WorkerPrefabs.Variants[variant].Suffix;
         }
 
         public string BedPrefab => "DW_" + Name + "Bed";
